@@ -1,0 +1,381 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Collections.Generic;
+
+namespace TALDARIO.PostalInventory.Native
+{
+    public partial class MainForm : Form
+    {
+        private System.Windows.Forms.TextBox AddProfileInput(System.Windows.Forms.Panel pnl, string labelText, string val, int x, int y, int width)
+        {
+            System.Windows.Forms.Label lbl = new System.Windows.Forms.Label { Text = labelText, Location = new System.Drawing.Point(x, y), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(30, 41, 59), UseMnemonic = false };
+            System.Windows.Forms.TextBox txt = new System.Windows.Forms.TextBox { Text = val, Location = new System.Drawing.Point(x, y + 20), Size = new System.Drawing.Size(width, 26), Font = new System.Drawing.Font("Segoe UI", 9.5F) };
+            pnl.Controls.Add(lbl);
+            pnl.Controls.Add(txt);
+            return txt;
+        }
+
+        private void OpenAddCategoryDialog() { OpenCategoryDialog(null); }
+
+        private void OpenCategoryDialog(Category existing)
+        {
+            if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
+            bool isEdit = (existing != null);
+
+            System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Category: " + existing.Name : "Add Category", 450, 310);
+
+            System.Windows.Forms.TextBox txtCode = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 24), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Code ?? "") : "" };
+            System.Windows.Forms.TextBox txtName = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 60), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Name ?? "") : "" };
+            System.Windows.Forms.TextBox txtDesc = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 96), Size = new System.Drawing.Size(260, 56), Multiline = true, Text = isEdit ? (existing.Description ?? "") : "" };
+            System.Windows.Forms.CheckBox chkActive = new System.Windows.Forms.CheckBox
+            {
+                Text = "Active Category (Available for item assignment)",
+                Location = new System.Drawing.Point(140, 162),
+                AutoSize = true,
+                Checked = isEdit ? existing.Active : true,
+                Font = new System.Drawing.Font("Segoe UI", 9F)
+            };
+
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category Code:", Location = new System.Drawing.Point(20, 26), AutoSize = true });
+            dlg.Controls.Add(txtCode);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category Name:", Location = new System.Drawing.Point(20, 62), AutoSize = true });
+            dlg.Controls.Add(txtName);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Description:", Location = new System.Drawing.Point(20, 98), AutoSize = true });
+            dlg.Controls.Add(txtDesc);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Status:", Location = new System.Drawing.Point(20, 164), AutoSize = true });
+            dlg.Controls.Add(chkActive);
+
+            System.Windows.Forms.Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Category", () =>
+            {
+                if (string.IsNullOrWhiteSpace(txtName.Text)) { System.Windows.Forms.MessageBox.Show("Please enter category name.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+                if (isEdit)
+                {
+                    existing.Code = txtCode.Text.Trim().ToUpper();
+                    existing.Name = txtName.Text.Trim();
+                    existing.Description = txtDesc.Text.Trim();
+                    existing.Active = chkActive.Checked;
+                }
+                else
+                {
+                    Repository.DB.Categories.Add(new Category
+                    {
+                        Id = "cat-" + DateTime.UtcNow.Ticks.ToString(),
+                        Code = txtCode.Text.Trim().ToUpper(),
+                        Name = txtName.Text.Trim(),
+                        Description = txtDesc.Text.Trim(),
+                        Active = chkActive.Checked
+                    });
+                }
+                Repository.SaveDatabase();
+                dlg.Close();
+                ShowTab("categories");
+            });
+            btnSave.Location = new System.Drawing.Point(140, 208);
+
+            System.Windows.Forms.Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
+            btnCancel.Location = new System.Drawing.Point(275, 208);
+
+            dlg.Controls.Add(btnSave);
+            dlg.Controls.Add(btnCancel);
+            dlg.ShowDialog(this);
+        }
+
+        private void DeleteCategory(Category cat)
+        {
+            if (cat == null) return;
+            if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
+            int assignedCount = 0;
+            foreach (ItemMaster itm in Repository.DB.Items) { if (itm.CategoryId == cat.Id) assignedCount++; }
+
+            if (assignedCount > 0)
+            {
+                System.Windows.Forms.MessageBox.Show("Cannot delete category '" + cat.Name + "' because it is currently assigned to " + assignedCount + " item(s).\n\nPlease reassign or delete those items first, or edit the category and uncheck Active.", "Category In Use", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
+
+            System.Windows.Forms.DialogResult res = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete category '" + cat.Name + "' (" + cat.Code + ")?", "Confirm Delete Category", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
+            if (res == System.Windows.Forms.DialogResult.Yes)
+            {
+                Repository.DB.Categories.Remove(cat);
+                Repository.SaveDatabase();
+                ShowTab("categories");
+            }
+        }
+
+        private void OpenAddItemDialog() { OpenItemDialog(null); }
+
+        private void OpenItemDialog(ItemMaster existing)
+        {
+            if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
+            bool isEdit = (existing != null);
+
+            System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Item: " + existing.Name : "Add New Item", 490, isEdit ? 380 : 340);
+
+            System.Windows.Forms.ComboBox cmbCat = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(280, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            int selectedCatIndex = 0;
+            for (int i = 0; i < Repository.DB.Categories.Count; i++)
+            {
+                Category c = Repository.DB.Categories[i];
+                cmbCat.Items.Add(c.Name + " (" + c.Code + ")");
+                if (isEdit && c.Id == existing.CategoryId) selectedCatIndex = i;
+            }
+            if (cmbCat.Items.Count > 0) cmbCat.SelectedIndex = selectedCatIndex;
+
+            System.Windows.Forms.TextBox txtName = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 56), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Name ?? "") : "" };
+            System.Windows.Forms.TextBox txtMake = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 92), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Make ?? "") : "" };
+            System.Windows.Forms.TextBox txtModel = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 128), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Model ?? "") : "" };
+
+            System.Windows.Forms.ComboBox cmbUnit = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 164), Size = new System.Drawing.Size(130, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            cmbUnit.Items.AddRange(new object[] { "Nos", "Sets", "Rolls", "Packets", "Boxes" });
+            if (isEdit && !string.IsNullOrEmpty(existing.Unit))
+            {
+                int uIdx = cmbUnit.Items.IndexOf(existing.Unit);
+                if (uIdx >= 0) cmbUnit.SelectedIndex = uIdx;
+                else { cmbUnit.Items.Add(existing.Unit); cmbUnit.SelectedItem = existing.Unit; }
+            }
+            else cmbUnit.SelectedIndex = 0;
+
+            System.Windows.Forms.NumericUpDown numReorder = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 200), Size = new System.Drawing.Size(90, 24), Minimum = 0, Maximum = 99999, Value = isEdit ? Math.Max(0, existing.ReorderLevel) : 3 };
+
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category:", Location = new System.Drawing.Point(20, 22), AutoSize = true });
+            dlg.Controls.Add(cmbCat);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Item Name:", Location = new System.Drawing.Point(20, 58), AutoSize = true });
+            dlg.Controls.Add(txtName);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Make / Brand:", Location = new System.Drawing.Point(20, 94), AutoSize = true });
+            dlg.Controls.Add(txtMake);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Model No:", Location = new System.Drawing.Point(20, 130), AutoSize = true });
+            dlg.Controls.Add(txtModel);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Unit of Measure:", Location = new System.Drawing.Point(20, 166), AutoSize = true });
+            dlg.Controls.Add(cmbUnit);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Reorder Level:", Location = new System.Drawing.Point(20, 202), AutoSize = true });
+            dlg.Controls.Add(numReorder);
+
+            int footerY = 246;
+            if (isEdit)
+            {
+                System.Windows.Forms.Label lblMeta = new System.Windows.Forms.Label
+                {
+                    Text = "Current In-Store Stock: " + existing.Stock + " " + existing.Unit + "  •  Created: " + (existing.CreatedAt ?? "N/A"),
+                    Location = new System.Drawing.Point(20, 238),
+                    AutoSize = true,
+                    ForeColor = System.Drawing.Color.FromArgb(100, 116, 139),
+                    Font = new System.Drawing.Font("Segoe UI", 8.5F, System.Drawing.FontStyle.Italic)
+                };
+                dlg.Controls.Add(lblMeta);
+                footerY = 276;
+            }
+
+            System.Windows.Forms.Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Item", () =>
+            {
+                if (string.IsNullOrWhiteSpace(txtName.Text)) { System.Windows.Forms.MessageBox.Show("Please enter an item name.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+                if (cmbCat.SelectedIndex < 0 || cmbCat.SelectedIndex >= Repository.DB.Categories.Count) { System.Windows.Forms.MessageBox.Show("Please select a category.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+
+                Category selCat = Repository.DB.Categories[cmbCat.SelectedIndex];
+                if (isEdit)
+                {
+                    string oldName = existing.Name;
+                    existing.CategoryId = selCat.Id;
+                    existing.Name = txtName.Text.Trim();
+                    existing.Make = txtMake.Text.Trim();
+                    existing.Model = txtModel.Text.Trim();
+                    existing.Unit = cmbUnit.Text;
+                    existing.ReorderLevel = (int)numReorder.Value;
+                    if (!string.Equals(oldName, existing.Name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        foreach (PurchaseOrder p in Repository.DB.Purchases) { if (p.ItemId == existing.Id) p.ItemName = existing.Name; }
+                        foreach (SupplyDispatch s in Repository.DB.Supplies) { if (s.ItemId == existing.Id) s.ItemName = existing.Name; }
+                        foreach (ProductHistorySheet h in Repository.DB.HistorySheets) { if (h.ItemId == existing.Id) h.ItemName = existing.Name; }
+                    }
+                }
+                else
+                {
+                    Repository.DB.Items.Add(new ItemMaster
+                    {
+                        Id = "itm-" + DateTime.UtcNow.Ticks.ToString(),
+                        CategoryId = selCat.Id,
+                        Name = txtName.Text.Trim(),
+                        Type = "Standard",
+                        Make = txtMake.Text.Trim(),
+                        Model = txtModel.Text.Trim(),
+                        Unit = cmbUnit.Text,
+                        ReorderLevel = (int)numReorder.Value,
+                        Stock = 0,
+                        CreatedAt = DateTime.UtcNow.ToString("yyyy-MM-dd")
+                    });
+                }
+                Repository.SaveDatabase();
+                dlg.Close();
+                ShowTab("items");
+            });
+            btnSave.Location = new System.Drawing.Point(160, footerY);
+
+            System.Windows.Forms.Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
+            btnCancel.Location = new System.Drawing.Point(290, footerY);
+
+            dlg.Controls.Add(btnSave);
+            dlg.Controls.Add(btnCancel);
+            dlg.ShowDialog(this);
+        }
+
+        private void DeleteItem(ItemMaster itm)
+        {
+            if (itm == null) return;
+            if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
+            if (itm.Stock > 0)
+            {
+                System.Windows.Forms.DialogResult warn = System.Windows.Forms.MessageBox.Show(
+                    "Item '" + itm.Name + "' has an active stock balance of " + itm.Stock + " " + itm.Unit + ".\n\n" +
+                    "Deleting this item will remove it from the master catalog. Are you sure you wish to proceed?",
+                    "Item Has Active Stock", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
+                if (warn != System.Windows.Forms.DialogResult.Yes) return;
+            }
+            else
+            {
+                System.Windows.Forms.DialogResult res = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete item '" + itm.Name + "'?", "Confirm Delete Item", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
+                if (res != System.Windows.Forms.DialogResult.Yes) return;
+            }
+
+            Repository.DB.Items.Remove(itm);
+            Repository.SaveDatabase();
+            ShowTab("items");
+        }
+
+        private void OpenAddPurchaseDialog()
+        {
+            if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
+            System.Windows.Forms.Form dlg = CreateModalForm("GeM Purchase & Inward Stock Entry", 560, 550);
+
+            System.Windows.Forms.DateTimePicker dtp = new System.Windows.Forms.DateTimePicker { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(160, 24), Format = System.Windows.Forms.DateTimePickerFormat.Short };
+            System.Windows.Forms.TextBox txtGem = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 54), Size = new System.Drawing.Size(260, 24), Text = "GEMC-" + DateTime.UtcNow.Ticks.ToString().Substring(6) };
+            System.Windows.Forms.TextBox txtInv = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 88), Size = new System.Drawing.Size(260, 24) };
+            System.Windows.Forms.TextBox txtSupp = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 122), Size = new System.Drawing.Size(340, 24) };
+
+            System.Windows.Forms.ComboBox cmbItem = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 156), Size = new System.Drawing.Size(340, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            foreach (ItemMaster i in Repository.DB.Items) { cmbItem.Items.Add(i.Name); }
+            if (cmbItem.Items.Count > 0) cmbItem.SelectedIndex = 0;
+
+            System.Windows.Forms.NumericUpDown numQty = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 190), Size = new System.Drawing.Size(90, 24), Value = 1, Minimum = 1 };
+            System.Windows.Forms.TextBox txtCost = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 224), Size = new System.Drawing.Size(140, 24), Text = "0" };
+            System.Windows.Forms.NumericUpDown numWarranty = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 258), Size = new System.Drawing.Size(90, 24), Value = 36 };
+
+            System.Windows.Forms.TextBox txtSerials = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 292), Size = new System.Drawing.Size(340, 110), Multiline = true, ScrollBars = System.Windows.Forms.ScrollBars.Vertical, Font = new System.Drawing.Font("Consolas", 9F) };
+            System.Windows.Forms.Label lblSerials = new System.Windows.Forms.Label { Text = "Serial Numbers:\n(1 per line):", Location = new System.Drawing.Point(20, 294), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 9F) };
+            System.Windows.Forms.Label lblSerialHint = new System.Windows.Forms.Label { Text = "💡 Optional: 1 serial per line (count must match quantity for hardware).", Location = new System.Drawing.Point(160, 408), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 8F, System.Drawing.FontStyle.Italic), ForeColor = System.Drawing.Color.FromArgb(100, 116, 139) };
+
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Date of Purchase:", Location = new System.Drawing.Point(20, 22), AutoSize = true });
+            dlg.Controls.Add(dtp);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "GeM Order No:", Location = new System.Drawing.Point(20, 56), AutoSize = true });
+            dlg.Controls.Add(txtGem);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Invoice / Ref No:", Location = new System.Drawing.Point(20, 90), AutoSize = true });
+            dlg.Controls.Add(txtInv);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Supplier / Vendor:", Location = new System.Drawing.Point(20, 124), AutoSize = true });
+            dlg.Controls.Add(txtSupp);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Select Item:", Location = new System.Drawing.Point(20, 158), AutoSize = true });
+            dlg.Controls.Add(cmbItem);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Quantity:", Location = new System.Drawing.Point(20, 192), AutoSize = true });
+            dlg.Controls.Add(numQty);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Unit Cost (₹):", Location = new System.Drawing.Point(20, 226), AutoSize = true });
+            dlg.Controls.Add(txtCost);
+            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Warranty (Months):", Location = new System.Drawing.Point(20, 260), AutoSize = true });
+            dlg.Controls.Add(numWarranty);
+            dlg.Controls.Add(lblSerials);
+            dlg.Controls.Add(txtSerials);
+            dlg.Controls.Add(lblSerialHint);
+
+            System.Windows.Forms.Button btnCommit = CreatePrimaryButton("Commit Stock Inward", () =>
+            {
+                string itmName = (string)cmbItem.SelectedItem;
+                if (string.IsNullOrEmpty(itmName)) { System.Windows.Forms.MessageBox.Show("Please select an item."); return; }
+                if (itmName.Equals("Add New Item...", StringComparison.OrdinalIgnoreCase)) { dlg.Close(); OpenAddItemDialog(); return; }
+
+                ItemMaster matched = null;
+                foreach (ItemMaster i in Repository.DB.Items) { if (i.Name.Equals(itmName, StringComparison.OrdinalIgnoreCase)) { matched = i; break; } }
+                if (matched == null) { System.Windows.Forms.MessageBox.Show("Selected item not found."); return; }
+
+                int qty = (int)numQty.Value;
+                string[] serials = txtSerials.Text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                for (int s = 0; s < serials.Length; s++) serials[s] = serials[s].Trim();
+
+                if (serials.Length > 0 && serials.Length != qty)
+                {
+                    System.Windows.Forms.MessageBox.Show("You have entered " + serials.Length + " serial numbers, but quantity is " + qty + ".\nTalley hardware entries require exact serial number tracking.", "Serial Count Mismatch", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    return;
+                }
+
+                foreach (string sn in serials)
+                {
+                    if (string.IsNullOrEmpty(sn)) continue;
+                    foreach (StockedUnitSerial us in Repository.DB.StockedSerials)
+                    {
+                        if (string.Equals(us.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
+                        {
+                            System.Windows.Forms.MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is already registered in the stocked inventory.", "Duplicate Serial", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                            txtSerials.Focus();
+                            txtSerials.SelectAll();
+                            return;
+                        }
+                    }
+                }
+
+                matched.Stock += qty;
+
+                PurchaseOrder po = new PurchaseOrder
+                {
+                    Id = "pur-" + DateTime.UtcNow.Ticks.ToString(),
+                    Date = dtp.Value.ToString("yyyy-MM-dd"),
+                    GeMOrderNo = string.IsNullOrWhiteSpace(txtGem.Text) ? "GEMC-TEMP" : txtGem.Text.Trim(),
+                    InvoiceNo = string.IsNullOrWhiteSpace(txtInv.Text) ? "S/C" : txtInv.Text.Trim(),
+                    Supplier = string.IsNullOrWhiteSpace(txtSupp.Text) ? "Standard Supplier" : txtSupp.Text.Trim(),
+                    ItemName = matched.Name,
+                    UnitCost = double.Parse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text),
+                    ItemId = matched.Id,
+                    Quantity = qty,
+                    WarrantyValidUntil = dtp.Value.AddMonths((int)numWarranty.Value).ToString("yyyy-MM-dd"),
+                    SerialNumbers = string.Join(",", serials)
+                };
+                Repository.DB.Purchases.Add(po);
+
+                StockLedgerEntry le = new StockLedgerEntry
+                {
+                    Id = "led-" + DateTime.UtcNow.Ticks.ToString(),
+                    Date = po.Date,
+                    ItemId = matched.Id,
+                    ItemName = matched.Name,
+                    Type = "Inward",
+                    EventType = "Inward",
+                    RefNo = po.GeMOrderNo,
+                    Amount = qty,
+                    Supplier = po.Supplier
+                };
+                Repository.DB.StockLedger.Add(le);
+
+                foreach (string sn in serials)
+                {
+                    if (string.IsNullOrEmpty(sn)) continue;
+                    Repository.DB.StockedSerials.Add(new StockedUnitSerial
+                    {
+                        Id = "sr-" + DateTime.UtcNow.Ticks.ToString("X"),
+                        SerialNumber = sn,
+                        PurchaseOrderId = po.Id,
+                        ItemId = matched.Id,
+                        ItemName = matched.Name,
+                        WarrantyValidUntil = po.WarrantyValidUntil,
+                        DispatchStatus = "Available"
+                    });
+                    System.Threading.Thread.Sleep(1);
+                }
+
+                Repository.SaveDatabase();
+                dlg.Close();
+                ShowTab("purchases");
+            });
+            btnCommit.Location = new System.Drawing.Point(160, 442);
+            dlg.Controls.Add(btnCommit);
+            dlg.ShowDialog(this);
+        }
+    }
+}
