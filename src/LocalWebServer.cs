@@ -257,7 +257,8 @@ namespace TALDARIO.PostalInventory.Native
                     }
                 }
 
-                // 3. API Endpoint: Client Inventory JSON
+                // 3. API Endpoint: Client Inventory JSON (GET api/restore serves the last synced database, when one exists)
+                if (path == "api/restore" && request.HttpMethod == "GET" && File.Exists(inventoryDataFile)) path = "api/inventory";
                 if (path == "api/inventory")
                 {
                     response.ContentType = "application/json; charset=utf-8";
@@ -289,7 +290,34 @@ namespace TALDARIO.PostalInventory.Native
                     }
                 }
 
-                // 4. Static File Server
+                // 4. API Endpoint: Official Email OTP, delivered into the mail pickup folder under the web root
+                if (path == "api/send-otp" && request.HttpMethod == "POST")
+                {
+                    Dictionary<string, object> otpReq;
+                    using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                    {
+                        otpReq = json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                    }
+                    string office = otpReq.ContainsKey("officeName") ? Convert.ToString(otpReq["officeName"]) : "Postal Office";
+                    var mail = new System.Net.Mail.MailMessage("TALDARIO Postal Inventory <no-reply@localhost>", Convert.ToString(otpReq["email"]));
+                    mail.Subject = "Official Email Verification OTP - " + office;
+                    mail.Body = "Dear Officer,\r\n\r\nYour One-Time Password (OTP) for verifying the official email of " + office + " is: " + Convert.ToString(otpReq["otp"]) + "\r\n\r\nThe code is valid for 10 minutes. Do not share it with anyone.\r\n\r\nTALDARIO Postal Inventory";
+                    string pickup = Path.Combine(webRoot, "mail");
+                    Directory.CreateDirectory(pickup);
+                    using (var smtp = new System.Net.Mail.SmtpClient { DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = pickup })
+                    {
+                        smtp.Send(mail);
+                    }
+                    byte[] resBytes = Encoding.UTF8.GetBytes("{\"status\":\"success\"}");
+                    response.ContentType = "application/json; charset=utf-8";
+                    response.StatusCode = 200;
+                    response.ContentLength64 = resBytes.Length;
+                    response.OutputStream.Write(resBytes, 0, resBytes.Length);
+                    response.OutputStream.Close();
+                    return;
+                }
+
+                // 5. Static File Server
                 string filePath = null;
                 if (path == "admin" || path == "admin/")
                 {

@@ -67,7 +67,7 @@ namespace TALDARIO.PostalInventory.Native
             btn.Cursor = Cursors.Hand;
             btn.Padding = new Padding(12, 0, 12, 0);
             btn.UseMnemonic = false; // Prevents '&' characters from acting as mnemonics
-            btn.Click += (s, e) => onClick();
+            btn.Click += (s, e) => onClick?.Invoke();
             return btn;
         }
 

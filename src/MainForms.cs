@@ -309,7 +309,7 @@ namespace TALDARIO.PostalInventory.Native
                 foreach (string sn in serials)
                 {
                     if (string.IsNullOrEmpty(sn)) continue;
-                    foreach (StockedUnitSerial us in Repository.DB.StockedSerials)
+                    foreach (ProductHistorySheet us in Repository.DB.HistorySheets)
                     {
                         if (string.Equals(us.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
                         {
@@ -326,47 +326,54 @@ namespace TALDARIO.PostalInventory.Native
                 PurchaseOrder po = new PurchaseOrder
                 {
                     Id = "pur-" + DateTime.UtcNow.Ticks.ToString(),
-                    Date = dtp.Value.ToString("yyyy-MM-dd"),
-                    GeMOrderNo = string.IsNullOrWhiteSpace(txtGem.Text) ? "GEMC-TEMP" : txtGem.Text.Trim(),
+                    PurchaseDate = dtp.Value.ToString("yyyy-MM-dd"),
+                    GemOrderNo = string.IsNullOrWhiteSpace(txtGem.Text) ? "GEMC-TEMP" : txtGem.Text.Trim(),
                     InvoiceNo = string.IsNullOrWhiteSpace(txtInv.Text) ? "S/C" : txtInv.Text.Trim(),
                     Supplier = string.IsNullOrWhiteSpace(txtSupp.Text) ? "Standard Supplier" : txtSupp.Text.Trim(),
                     ItemName = matched.Name,
-                    UnitCost = double.Parse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text),
+                    UnitCost = decimal.Parse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text),
                     ItemId = matched.Id,
                     Quantity = qty,
-                    WarrantyValidUntil = dtp.Value.AddMonths((int)numWarranty.Value).ToString("yyyy-MM-dd"),
-                    SerialNumbers = string.Join(",", serials)
+                    WarrantyMonths = (int)numWarranty.Value,
+                    SerialNumbers = new List<string>(serials)
                 };
+                po.InvoiceAmount = po.UnitCost * qty;
                 Repository.DB.Purchases.Add(po);
 
-                StockLedgerEntry le = new StockLedgerEntry
+                StockMovement le = new StockMovement
                 {
                     Id = "led-" + DateTime.UtcNow.Ticks.ToString(),
-                    Date = po.Date,
+                    Timestamp = po.PurchaseDate,
                     ItemId = matched.Id,
                     ItemName = matched.Name,
                     Type = "Inward",
-                    EventType = "Inward",
-                    RefNo = po.GeMOrderNo,
-                    Amount = qty,
-                    Supplier = po.Supplier
+                    Change = qty,
+                    BalanceAfter = matched.Stock,
+                    RefNo = po.GemOrderNo,
+                    Office = po.Supplier,
+                    SerialNumbers = po.SerialNumbers
                 };
-                Repository.DB.StockLedger.Add(le);
+                Repository.DB.StockMovements.Add(le);
 
                 foreach (string sn in serials)
                 {
                     if (string.IsNullOrEmpty(sn)) continue;
-                    Repository.DB.StockedSerials.Add(new StockedUnitSerial
+                    ProductHistorySheet sheet = new ProductHistorySheet
                     {
-                        Id = "sr-" + DateTime.UtcNow.Ticks.ToString("X"),
+                        Id = "hist-" + DateTime.UtcNow.Ticks.ToString() + "-" + sn,
                         SerialNumber = sn,
-                        PurchaseOrderId = po.Id,
                         ItemId = matched.Id,
                         ItemName = matched.Name,
-                        WarrantyValidUntil = po.WarrantyValidUntil,
-                        DispatchStatus = "Available"
-                    });
-                    System.Threading.Thread.Sleep(1);
+                        Make = matched.Make,
+                        Model = matched.Model,
+                        PurchaseDate = po.PurchaseDate,
+                        GemOrderNo = po.GemOrderNo,
+                        WarrantyMonths = po.WarrantyMonths,
+                        Status = "IN_STOCK",
+                        SuppliedOffice = "Divisional Store (In Stock)"
+                    };
+                    sheet.Timeline.Add(new TimelineEntry { Date = po.PurchaseDate, Event = string.Format("Procured via GeM Order {0} from {1} (Inv: {2}). Taken on charge in Divisional Store.", po.GemOrderNo, po.Supplier, po.InvoiceNo) });
+                    Repository.DB.HistorySheets.Add(sheet);
                 }
 
                 Repository.SaveDatabase();

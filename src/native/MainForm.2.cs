@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Printing;
-using TALDARIO.PostalInventory.Repository;
+using static TALDARIO.PostalInventory.Repository;
 
 namespace TALDARIO.PostalInventory.Native
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace TALDARIO.PostalInventory.Native
 {
@@ -150,6 +151,78 @@ namespace TALDARIO.PostalInventory.Native
             TrialStartedAt = DateTime.UtcNow.ToString("o");
             ExpiresAt = DateTime.UtcNow.AddHours(48).ToString("o");
         }
+
+        // Writes are allowed with an activated licence (until the ExpiresAt it carries), or within 48 hours of TrialStartedAt.
+        public bool CanWrite()
+        {
+            if (Status == "activated")
+                return string.IsNullOrEmpty(ExpiresAt) || ParseUtc(ExpiresAt) > DateTime.UtcNow;
+            return !string.IsNullOrEmpty(TrialStartedAt) && ParseUtc(TrialStartedAt).AddHours(48) > DateTime.UtcNow;
+        }
+
+        private static DateTime ParseUtc(string roundTrip)
+        {
+            DateTime value;
+            return DateTime.TryParse(roundTrip, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value) ? value : DateTime.MinValue;
+        }
+    }
+
+    public class Category
+    {
+        public string Id { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool Active { get; set; }
+    }
+
+    public class ItemMaster
+    {
+        public string Id { get; set; }
+        public string CategoryId { get; set; }
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public string Make { get; set; }
+        public string Model { get; set; }
+        public string Unit { get; set; }
+        public int ReorderLevel { get; set; }
+        public int Stock { get; set; }
+        public string CreatedAt { get; set; }
+    }
+
+    // GeM Purchase Order / Inward Register
+    public class PurchaseOrder
+    {
+        public string Id { get; set; }
+        public string PurchaseDate { get; set; }
+        public string GemOrderNo { get; set; }
+        public string InvoiceNo { get; set; }
+        public string Supplier { get; set; }
+        public decimal InvoiceAmount { get; set; }
+        public string ItemId { get; set; }
+        public string ItemName { get; set; }
+        public int Quantity { get; set; }
+        public decimal UnitCost { get; set; }
+        public int WarrantyMonths { get; set; }
+        public List<string> SerialNumbers { get; set; }
+
+        public PurchaseOrder()
+        {
+            SerialNumbers = new List<string>();
+        }
+    }
+
+    public class AttachedOffice
+    {
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public string Pincode { get; set; }
+        public string OfficerInCharge { get; set; }
+        public string Designation { get; set; }
+        public string ContactPhone { get; set; }
+        public string ContactEmail { get; set; }
+        public string Address { get; set; }
+        public bool Active { get; set; }
     }
 
     public class PostalDatabase

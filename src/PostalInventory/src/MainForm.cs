@@ -260,7 +260,7 @@ namespace TALDARIO.PostalInventory.Native
             }
 
             DateTime started;
-            if (DateTime.TryParse(lic.TrialStartedAt, out started))
+            if (DateTime.TryParse(lic.TrialStartedAt, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out started))
             {
                 TimeSpan remaining = started.AddHours(48) - DateTime.UtcNow;
                 if (remaining.TotalSeconds > 0)
