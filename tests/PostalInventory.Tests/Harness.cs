@@ -44,12 +44,13 @@ public static class Ui
                     var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible && !handled.Contains(f));
                     if (top == null) return;
                     handled.Add(top);
-                    try
+                    var step = queue.Count > 0 ? queue.Dequeue() : f => throw new Exception("Unexpected dialog: " + Message(f));
+                    // Posted, not called: a step may open the next modal form, and Mono does not re-enter a busy timer.
+                    top.BeginInvoke((MethodInvoker)(() =>
                     {
-                        if (queue.Count == 0) throw new Exception("Unexpected dialog: " + Message(top));
-                        queue.Dequeue()(top);
-                    }
-                    catch (Exception ex) { error = error ?? ex; top.Close(); }
+                        try { step(top); }
+                        catch (Exception ex) { error = error ?? ex; top.Close(); }
+                    }));
                 };
                 timer.Start();
                 body(form);
@@ -127,6 +128,12 @@ public static class Ui
             Application.DoEvents();
             Thread.Sleep(50);
         }
+    }
+
+    // The control of type T that the dialog places at row y.
+    public static T At<T>(Control root, int y) where T : Control
+    {
+        return All<T>(root).First(c => c.Location.Y == y);
     }
 
     public static DataGridView Grid(MainForm form, string field)
