@@ -19,6 +19,7 @@ namespace TALDARIO.PostalInventory.Native
 
         public static void StartIfAvailable(int port = 5173)
         {
+            if (isRunning) return;
             try
             {
                 // Find web root (folder containing 'app' and 'admin')

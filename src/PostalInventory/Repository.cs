@@ -160,12 +160,15 @@ namespace TALDARIO.PostalInventory
                         };
                         body = json.Serialize(snapshot);
                     }
+                    byte[] data = Encoding.UTF8.GetBytes(body);
+                    var req = (HttpWebRequest)WebRequest.Create(url);
+                    req.Method = "POST";
+                    req.ContentType = "application/json; charset=utf-8";
+                    req.Timeout = 8000;
+                    using (var reqStream = req.GetRequestStream()) reqStream.Write(data, 0, data.Length);
                     string reply;
-                    using (var wc = new WebClient { Encoding = Encoding.UTF8 })
-                    {
-                        wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
-                        reply = wc.UploadString(url, body);
-                    }
+                    using (var resp = req.GetResponse())
+                    using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) reply = sr.ReadToEnd();
                     var res = json.Deserialize<Dictionary<string, object>>(reply);
                     IsOnline = true;
                     LastSyncTime = Convert.ToString(res["serverTime"]);

@@ -22,7 +22,7 @@ public static class Ui
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "Desktop"));
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
-        LocalWebServer.Stop();
+        (typeof(Repository).GetField("backgroundSync", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as IDisposable)?.Dispose();
         Repository.Initialize();
         return Repository.DB;
     }
@@ -54,6 +54,7 @@ public static class Ui
                 };
                 timer.Start();
                 body(form);
+                WaitFor(() => queue.Count == 0 && !Application.OpenForms.Cast<Form>().Any(f => f != form && f.Visible));
                 timer.Stop();
                 form.Close();
             }
@@ -64,6 +65,16 @@ public static class Ui
         Assert.True(thread.Join(90000), "UI test timed out");
         if (error != null) throw new Exception(error.Message, error);
         Assert.True(queue.Count == 0, queue.Count + " expected dialog(s) never opened");
+    }
+
+    // Waits out the first background sync that Initialize schedules, so that it cannot land in the middle of a test.
+    public static void AfterFirstSync()
+    {
+        bool done = false;
+        Action<bool, string> seen = (online, text) => done = true;
+        Repository.OnSyncStatusChanged += seen;
+        WaitFor(() => done);
+        Repository.OnSyncStatusChanged -= seen;
     }
 
     public static object Call(MainForm form, string method, params object[] args)
