@@ -261,22 +261,7 @@ namespace TALDARIO.PostalInventory.Native
                 {
                     foreach (var sn in serials)
                     {
-                        var sheet = new ProductHistorySheet
-                        {
-                            Id = "hist-" + DateTime.UtcNow.Ticks + "-" + sn,
-                            SerialNumber = sn,
-                            ItemId = item.Id,
-                            ItemName = item.Name,
-                            Make = item.Make,
-                            Model = item.Model,
-                            PurchaseDate = po.PurchaseDate,
-                            GemOrderNo = po.GemOrderNo,
-                            WarrantyMonths = po.WarrantyMonths,
-                            Status = "IN_STOCK",
-                            SuppliedOffice = "Divisional Store (In Stock)"
-                        };
-                        sheet.Timeline.Add(new TimelineEntry { Date = po.PurchaseDate, Event = string.Format("Procured via GeM Order {0} from {1} (Inv: {2}). Taken on charge in Divisional Store.", po.GemOrderNo, po.Supplier, po.InvoiceNo) });
-                        Repository.DB.HistorySheets.Insert(0, sheet);
+                        Repository.DB.HistorySheets.Insert(0, ProductHistorySheet.InStock(sn, item, po));
                     }
                 }
 

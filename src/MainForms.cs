@@ -358,22 +358,7 @@ namespace TALDARIO.PostalInventory.Native
                 foreach (string sn in serials)
                 {
                     if (string.IsNullOrEmpty(sn)) continue;
-                    ProductHistorySheet sheet = new ProductHistorySheet
-                    {
-                        Id = "hist-" + DateTime.UtcNow.Ticks.ToString() + "-" + sn,
-                        SerialNumber = sn,
-                        ItemId = matched.Id,
-                        ItemName = matched.Name,
-                        Make = matched.Make,
-                        Model = matched.Model,
-                        PurchaseDate = po.PurchaseDate,
-                        GemOrderNo = po.GemOrderNo,
-                        WarrantyMonths = po.WarrantyMonths,
-                        Status = "IN_STOCK",
-                        SuppliedOffice = "Divisional Store (In Stock)"
-                    };
-                    sheet.Timeline.Add(new TimelineEntry { Date = po.PurchaseDate, Event = string.Format("Procured via GeM Order {0} from {1} (Inv: {2}). Taken on charge in Divisional Store.", po.GemOrderNo, po.Supplier, po.InvoiceNo) });
-                    Repository.DB.HistorySheets.Add(sheet);
+                    Repository.DB.HistorySheets.Add(ProductHistorySheet.InStock(sn, matched, po));
                 }
 
                 Repository.SaveDatabase();

@@ -216,14 +216,10 @@ namespace TALDARIO.PostalInventory
                 var item = DB.Items.First(i => i.Id == itemId);
                 var serials = Enumerable.Range(1, 3).Select(n => serialPrefix + n.ToString("D3")).ToList();
                 item.Stock += serials.Count;
-                DB.Purchases.Insert(0, new PurchaseOrder { Id = "pur-" + inv, PurchaseDate = date, GemOrderNo = gem, InvoiceNo = inv, Supplier = supplier, InvoiceAmount = cost * serials.Count, ItemId = itemId, ItemName = item.Name, Quantity = serials.Count, UnitCost = cost, WarrantyMonths = warranty, SerialNumbers = serials });
+                var po = new PurchaseOrder { Id = "pur-" + inv, PurchaseDate = date, GemOrderNo = gem, InvoiceNo = inv, Supplier = supplier, InvoiceAmount = cost * serials.Count, ItemId = itemId, ItemName = item.Name, Quantity = serials.Count, UnitCost = cost, WarrantyMonths = warranty, SerialNumbers = serials };
+                DB.Purchases.Insert(0, po);
                 DB.StockMovements.Insert(0, new StockMovement { Id = "mov-" + inv, Timestamp = date, Type = "Inward", ItemId = itemId, ItemName = item.Name, Change = serials.Count, BalanceAfter = item.Stock, RefNo = gem, Office = "Divisional Store", SerialNumbers = serials });
-                foreach (var sn in serials)
-                {
-                    var sheet = new ProductHistorySheet { Id = "hist-" + sn, SerialNumber = sn, ItemId = itemId, ItemName = item.Name, Make = item.Make, Model = item.Model, PurchaseDate = date, GemOrderNo = gem, WarrantyMonths = warranty, Status = "IN_STOCK", SuppliedOffice = "Divisional Store (In Stock)" };
-                    sheet.Timeline.Add(new TimelineEntry { Date = date, Event = string.Format("Procured via GeM Order {0} from {1} (Inv: {2}). Taken on charge in Divisional Store.", gem, supplier, inv) });
-                    DB.HistorySheets.Add(sheet);
-                }
+                foreach (var sn in serials) DB.HistorySheets.Add(ProductHistorySheet.InStock(sn, item, po));
             };
             Action<string, string, string, string[]> supply = (date, letter, office, serials) =>
             {

@@ -131,6 +131,27 @@ namespace TALDARIO.PostalInventory.Native
         {
             Timeline = new List<TimelineEntry>();
         }
+
+        // The sheet of a serial taken on charge in the Divisional Store by a GeM purchase.
+        public static ProductHistorySheet InStock(string serial, ItemMaster item, PurchaseOrder po)
+        {
+            var sheet = new ProductHistorySheet
+            {
+                Id = "hist-" + DateTime.UtcNow.Ticks + "-" + serial,
+                SerialNumber = serial,
+                ItemId = item.Id,
+                ItemName = item.Name,
+                Make = item.Make,
+                Model = item.Model,
+                PurchaseDate = po.PurchaseDate,
+                GemOrderNo = po.GemOrderNo,
+                WarrantyMonths = po.WarrantyMonths,
+                Status = "IN_STOCK",
+                SuppliedOffice = "Divisional Store (In Stock)"
+            };
+            sheet.Timeline.Add(new TimelineEntry { Date = po.PurchaseDate, Event = string.Format("Procured via GeM Order {0} from {1} (Inv: {2}). Taken on charge in Divisional Store.", po.GemOrderNo, po.Supplier, po.InvoiceNo) });
+            return sheet;
+        }
     }
 
     public class LicenseData
