@@ -81,7 +81,7 @@ public class BridgeTests
     {
         var db = Ui.Fresh();
         Ui.AfterFirstSync();
-        string inventory = Path.Combine((string)typeof(LocalWebServer).GetField("webRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null), "app", "shared_inventory.json");
+        string inventory = Path.Combine(Ui.WebRoot, "app", "shared_inventory.json");
         if (File.Exists(inventory)) File.Delete(inventory);
         Assert.Equal(404, Send("GET", "api/restore").status);
 

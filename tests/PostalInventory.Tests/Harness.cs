@@ -77,6 +77,12 @@ public static class Ui
         Repository.OnSyncStatusChanged -= seen;
     }
 
+    // The folder the web bridge serves and writes under (beside the exe).
+    public static string WebRoot
+    {
+        get { return (string)typeof(LocalWebServer).GetField("webRoot", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+    }
+
     public static object Call(MainForm form, string method, params object[] args)
     {
         return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static).Invoke(form, args);

@@ -93,7 +93,7 @@ public class OfficeTests
     {
         var db = Ui.Fresh();
         db.Settings.EmailVerified = false;
-        string mail = Path.Combine((string)typeof(LocalWebServer).GetField("webRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null), "mail");
+        string mail = Path.Combine(Ui.WebRoot, "mail");
         if (Directory.Exists(mail)) Directory.Delete(mail, true);
         string code = null;
         Ui.Run(form =>
