@@ -22,6 +22,7 @@ public static class Ui
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "Desktop"));
         if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        Directory.CreateDirectory(Path.Combine(Root, "Desktop")); // Mono's file dialogs ignore Open/Save while their start folder (kept in ~/.mono) is missing.
         (typeof(Repository).GetField("backgroundSync", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as IDisposable)?.Dispose();
         Repository.Initialize();
         return Repository.DB;
