@@ -17,7 +17,7 @@ namespace TALDARIO.PostalInventory.Native
                 return;
             }
 
-            var sfd = new SaveFileDialog();
+            using var sfd = new SaveFileDialog();
             sfd.Filter = "CSV Spreadsheet (*.csv)|*.csv";
             sfd.FileName = filename;
 
@@ -145,7 +145,7 @@ namespace TALDARIO.PostalInventory.Native
                 return;
             }
 
-            var dlg = CreateModalForm("GeM Procurement - Stock Inward", 550, 400);
+            using var dlg = CreateModalForm("GeM Procurement - Stock Inward", 550, 400);
             var layout = new TableLayoutPanel();
             layout.Dock = DockStyle.Fill;
             layout.Padding = new Padding(20);

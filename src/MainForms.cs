@@ -26,7 +26,7 @@ namespace TALDARIO.PostalInventory.Native
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             bool isEdit = (existing != null);
 
-            System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Category: " + existing.Name : "Add Category", 450, 310);
+            using System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Category: " + existing.Name : "Add Category", 450, 310);
 
             System.Windows.Forms.TextBox txtCode = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 24), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Code ?? "") : "" };
             System.Windows.Forms.TextBox txtName = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 60), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Name ?? "") : "" };
@@ -113,7 +113,7 @@ namespace TALDARIO.PostalInventory.Native
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             bool isEdit = (existing != null);
 
-            System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Item: " + existing.Name : "Add New Item", 490, isEdit ? 380 : 340);
+            using System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Item: " + existing.Name : "Add New Item", 490, isEdit ? 380 : 340);
 
             System.Windows.Forms.ComboBox cmbCat = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(280, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
             int selectedCatIndex = 0;
@@ -247,7 +247,7 @@ namespace TALDARIO.PostalInventory.Native
         private void OpenAddPurchaseDialog()
         {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
-            System.Windows.Forms.Form dlg = CreateModalForm("GeM Purchase & Inward Stock Entry", 560, 550);
+            using System.Windows.Forms.Form dlg = CreateModalForm("GeM Purchase & Inward Stock Entry", 560, 550);
 
             System.Windows.Forms.DateTimePicker dtp = new System.Windows.Forms.DateTimePicker { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(160, 24), Format = System.Windows.Forms.DateTimePickerFormat.Short };
             System.Windows.Forms.TextBox txtGem = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 54), Size = new System.Drawing.Size(260, 24), Text = "GEMC-" + DateTime.UtcNow.Ticks.ToString().Substring(6) };

@@ -81,7 +81,7 @@ namespace TALDARIO.PostalInventory.Native
             // Dispatch immediately
             dispatchOtpEmail();
 
-            var dlg = CreateModalForm("Security Verification • Official Email OTP", 540, 450);
+            using var dlg = CreateModalForm("Security Verification • Official Email OTP", 540, 450);
 
             var headerPanel = new Panel { Dock = DockStyle.Top, Height = 72, BackColor = Color.FromArgb(215, 25, 32), Padding = new Padding(20, 12, 20, 12) };
             var lblGovt = new Label { Text = "DEPARTMENT OF POSTS • GOVT. OF INDIA", Font = new Font("Segoe UI", 11.5f, FontStyle.Bold), ForeColor = Color.White, Location = new Point(20, 12), AutoSize = true, UseMnemonic = false };

@@ -16,7 +16,7 @@ namespace TALDARIO.PostalInventory.Native
         void OpenIssueSupplyDialog()
         {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
-            var dlg = CreateModalForm("Issue Supply to Office & Generate Letter", 560, 460);
+            using var dlg = CreateModalForm("Issue Supply to Office & Generate Letter", 560, 460);
 
             var dtp = new DateTimePicker { Location = new Point(160, 20), Size = new Size(160, 24), Format = DateTimePickerFormat.Short };
             var cmbOffice = new ComboBox { Location = new Point(160, 54), Size = new Size(320, 24), DropDownStyle = ComboBoxStyle.DropDownList };

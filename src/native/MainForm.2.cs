@@ -209,7 +209,7 @@ namespace TALDARIO.PostalInventory.Native
         private void ShowAssetHistorySheet(ProductHistorySheet h)
         {
             if (h == null) return;
-            Form dlg = CreateModalForm("Electronic Asset History Sheet - " + h.SerialNumber, 640, 560);
+            using Form dlg = CreateModalForm("Electronic Asset History Sheet - " + h.SerialNumber, 640, 560);
 
             Panel headerBand = new Panel
             {

@@ -13,7 +13,7 @@ namespace TALDARIO.PostalInventory.Native {
         private void OpenOfficeDialog(AttachedOffice existing) {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             bool isEdit = (existing != null);
-            Form dlg = CreateModalForm(isEdit ? "Edit Attached Office: " + existing.Name : "Add New Attached Post Office", 520, 500);
+            using Form dlg = CreateModalForm(isEdit ? "Edit Attached Office: " + existing.Name : "Add New Attached Post Office", 520, 500);
 
             TextBox txtName = new TextBox { Location = new Point(170, 20), Size = new Size(310, 24), Text = isEdit ? (existing.Name ?? "") : "" };
             ComboBox cmbType = new ComboBox { Location = new Point(170, 56), Size = new Size(180, 24), DropDownStyle = ComboBoxStyle.DropDownList };
@@ -86,7 +86,7 @@ namespace TALDARIO.PostalInventory.Native {
 
         private void OpenUploadOfficesDialog() {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
-            Form dlg = CreateModalForm("Upload & Import Sub-Offices Master (CSV / Excel)", 640, 560);
+            using Form dlg = CreateModalForm("Upload & Import Sub-Offices Master (CSV / Excel)", 640, 560);
 
             Panel topPnl = new Panel { Dock = DockStyle.Top, Height = 72, BackColor = Color.FromArgb(241, 245, 249), Padding = new Padding(16, 12, 16, 12) };
             Label lblGuide = new Label { Text = "📤 Bulk Import Attached Post Offices (SO / BO / HO)", Font = new Font("Segoe UI", 11.5f, FontStyle.Bold), ForeColor = Color.FromArgb(15, 23, 42), Location = new Point(16, 10), AutoSize = true, UseMnemonic = false };
@@ -101,7 +101,7 @@ namespace TALDARIO.PostalInventory.Native {
 
             Button btnDownload = CreateSecondaryButton("📥 Download Sample CSV Template", () => {
                 try {
-                    SaveFileDialog sfd = new SaveFileDialog { Filter = "CSV File (*.csv)|*.csv", FileName = "Sample_Sub_Offices_Template.csv", Title = "Save Sample Sub-Offices CSV Template" };
+                    using SaveFileDialog sfd = new SaveFileDialog { Filter = "CSV File (*.csv)|*.csv", FileName = "Sample_Sub_Offices_Template.csv", Title = "Save Sample Sub-Offices CSV Template" };
                     if (sfd.ShowDialog(this) == DialogResult.OK) {
                         System.Text.StringBuilder sb = new System.Text.StringBuilder();
                         sb.AppendLine("Office Name,Type,Pincode,Officer In-Charge,Designation,Phone,Email,Address");
@@ -143,7 +143,7 @@ namespace TALDARIO.PostalInventory.Native {
             txtCsv.TextChanged += (s, e) => updateLineCount();
 
             btnPickFile.Click += (s, e) => {
-                OpenFileDialog ofd = new OpenFileDialog { Filter = "CSV and Text Files (*.csv;*.txt)|*.csv;*.txt|All Files (*.*)|*.*", Title = "Select Sub-Offices CSV File" };
+                using OpenFileDialog ofd = new OpenFileDialog { Filter = "CSV and Text Files (*.csv;*.txt)|*.csv;*.txt|All Files (*.*)|*.*", Title = "Select Sub-Offices CSV File" };
                 if (ofd.ShowDialog(this) == DialogResult.OK) {
                     try {
                         string content = File.ReadAllText(ofd.FileName, System.Text.Encoding.UTF8);
