@@ -16,6 +16,7 @@ namespace TALDARIO.PostalInventory.Native
         private static Thread serverThread;
         private static bool isRunning = false;
         private static string webRoot;
+        private static readonly object dataLock = new object();
 
         public static void StartIfAvailable(int port = 5173)
         {
@@ -91,10 +92,17 @@ namespace TALDARIO.PostalInventory.Native
                 HttpListenerRequest request = ctx.Request;
                 HttpListenerResponse response = ctx.Response;
 
-                // Enable CORS
-                response.AddHeader("Access-Control-Allow-Origin", "*");
+                // Enable CORS for the bridge's own pages only; a write from any other site's page is refused
+                string ownOrigin = "http://localhost:" + request.Url.Port;
+                response.AddHeader("Access-Control-Allow-Origin", ownOrigin);
                 response.AddHeader("Access-Control-Allow-Methods", "GET, POST, PUT, DELETE, OPTIONS");
                 response.AddHeader("Access-Control-Allow-Headers", "Content-Type, Authorization");
+                if (request.HttpMethod == "POST" && !string.IsNullOrEmpty(request.Headers["Origin"]) && request.Headers["Origin"] != ownOrigin)
+                {
+                    response.StatusCode = 403;
+                    response.OutputStream.Close();
+                    return;
+                }
 
                 if (request.HttpMethod == "OPTIONS")
                 {
@@ -131,8 +139,8 @@ namespace TALDARIO.PostalInventory.Native
                         var snapshot = json.Deserialize<Dictionary<string, object>>(body);
                         string syncTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-                        // 1. Update inventory directory database records
-                        try
+                        // 1. Update inventory directory database records (one sync at a time)
+                        lock (dataLock) try
                         {
                             Dictionary<string, object> adminDb = null;
                             if (File.Exists(adminDataFile))
@@ -193,7 +201,10 @@ namespace TALDARIO.PostalInventory.Native
                                 File.WriteAllText(inventoryDataFile, json.Serialize(snapshot["fullDatabase"]), Encoding.UTF8);
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            throw new IOException("The sync snapshot could not be stored: " + ex.Message, ex);
+                        }
 
                         var resObj = new Dictionary<string, object>();
                         resObj["status"] = "success";
@@ -349,6 +360,9 @@ namespace TALDARIO.PostalInventory.Native
                     }
                 }
 
+                // Serve nothing outside the web root
+                if (filePath != null && !Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(webRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)) filePath = null;
+
                 if (filePath != null && File.Exists(filePath))
                 {
                     string ext = Path.GetExtension(filePath).ToLower();
@@ -366,8 +380,17 @@ namespace TALDARIO.PostalInventory.Native
                 }
                 response.OutputStream.Close();
             }
-            catch
+            catch (Exception ex)
             {
+                try
+                {
+                    byte[] errBytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "status", "error" }, { "message", ex.Message } }));
+                    ctx.Response.StatusCode = 500;
+                    ctx.Response.ContentType = "application/json; charset=utf-8";
+                    ctx.Response.ContentLength64 = errBytes.Length;
+                    ctx.Response.OutputStream.Write(errBytes, 0, errBytes.Length);
+                }
+                catch { }
                 try { ctx.Response.OutputStream.Close(); } catch { }
             }
         }

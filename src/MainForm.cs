@@ -219,7 +219,8 @@ namespace TALDARIO.PostalInventory.Native
                 if (cmbItem.SelectedIndex < 0) return;
                 var item = Repository.DB.Items[cmbItem.SelectedIndex];
                 int qty = (int)numQty.Value;
-                decimal cost = 0; decimal.TryParse(txtCost.Text, out cost);
+                decimal cost;
+                if (!decimal.TryParse(txtCost.Text, out cost)) { MessageBox.Show("Please enter a valid unit cost.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
                 var serials = new List<string>();
                 var rawSerials = txtSerials.Text.Split(new[] { '\r', '\n', ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -265,7 +266,8 @@ namespace TALDARIO.PostalInventory.Native
                     }
                 }
 
-                Repository.SaveDatabase();
+                try { Repository.SaveDatabase(); }
+                catch { item.Stock -= qty; Repository.DB.Purchases.Remove(po); Repository.DB.HistorySheets.RemoveRange(0, serials.Count); throw; }
                 MessageBox.Show(string.Format("Stock inward completed successfully!\nAdded {0} {1} to \"{2}\". Current Stock: {3}", qty, item.Unit, item.Name, item.Stock), "Stock Inward Recorded", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 dlg.Close();
             });
@@ -287,6 +289,7 @@ namespace TALDARIO.PostalInventory.Native
                 };
                 Application.ThreadException += (s, e) => {
                     try { System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "startup_error.log"), DateTime.Now.ToString() + " ThreadException: " + (e.Exception != null ? e.Exception.ToString() : "null") + "\r\n"); } catch { }
+                    MessageBox.Show("The action could not be completed:\n" + (e.Exception != null ? e.Exception.Message : "Unknown error") + "\n\nDetails were written to startup_error.log.", "TALDARIO Postal Inventory Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 };
 
                 Application.EnableVisualStyles();
@@ -303,7 +306,7 @@ namespace TALDARIO.PostalInventory.Native
                 try
                 {
                     string logPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "startup_error.log");
-                    System.IO.File.WriteAllText(logPath, ex.ToString());
+                    System.IO.File.AppendAllText(logPath, DateTime.Now.ToString() + " Startup: " + ex.ToString() + "\r\n");
                 }
                 catch { }
                 MessageBox.Show("Startup Error:\n" + ex.Message + "\n\n" + ex.StackTrace, "TALDARIO Postal Inventory Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

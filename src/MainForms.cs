@@ -184,7 +184,7 @@ namespace TALDARIO.PostalInventory.Native
                     existing.Model = txtModel.Text.Trim();
                     existing.Unit = cmbUnit.Text;
                     existing.ReorderLevel = (int)numReorder.Value;
-                    if (!string.Equals(oldName, existing.Name, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(oldName, existing.Name, StringComparison.Ordinal))
                     {
                         foreach (PurchaseOrder p in Repository.DB.Purchases) { if (p.ItemId == existing.Id) p.ItemName = existing.Name; }
                         foreach (SupplyDispatch s in Repository.DB.Supplies) { if (s.ItemId == existing.Id) s.ItemName = existing.Name; }
@@ -292,8 +292,8 @@ namespace TALDARIO.PostalInventory.Native
                 if (string.IsNullOrEmpty(itmName)) { System.Windows.Forms.MessageBox.Show("Please select an item."); return; }
                 if (itmName.Equals("Add New Item...", StringComparison.OrdinalIgnoreCase)) { dlg.Close(); OpenAddItemDialog(); return; }
 
-                ItemMaster matched = null;
-                foreach (ItemMaster i in Repository.DB.Items) { if (i.Name.Equals(itmName, StringComparison.OrdinalIgnoreCase)) { matched = i; break; } }
+                // The list holds every item in order, so the selected index names the item even where two share a name
+                ItemMaster matched = cmbItem.SelectedIndex < Repository.DB.Items.Count ? Repository.DB.Items[cmbItem.SelectedIndex] : null;
                 if (matched == null) { System.Windows.Forms.MessageBox.Show("Selected item not found."); return; }
 
                 int qty = (int)numQty.Value;
@@ -309,6 +309,11 @@ namespace TALDARIO.PostalInventory.Native
                 foreach (string sn in serials)
                 {
                     if (string.IsNullOrEmpty(sn)) continue;
+                    if (Array.FindAll(serials, x => string.Equals(x, sn, StringComparison.OrdinalIgnoreCase)).Length > 1)
+                    {
+                        System.Windows.Forms.MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is entered more than once.", "Duplicate Serial", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                        return;
+                    }
                     foreach (ProductHistorySheet us in Repository.DB.HistorySheets)
                     {
                         if (string.Equals(us.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
@@ -321,6 +326,13 @@ namespace TALDARIO.PostalInventory.Native
                     }
                 }
 
+                decimal unitCost;
+                if (!decimal.TryParse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text, out unitCost))
+                {
+                    System.Windows.Forms.MessageBox.Show("Please enter a valid unit cost.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    return;
+                }
+
                 matched.Stock += qty;
 
                 PurchaseOrder po = new PurchaseOrder
@@ -331,7 +343,7 @@ namespace TALDARIO.PostalInventory.Native
                     InvoiceNo = string.IsNullOrWhiteSpace(txtInv.Text) ? "S/C" : txtInv.Text.Trim(),
                     Supplier = string.IsNullOrWhiteSpace(txtSupp.Text) ? "Standard Supplier" : txtSupp.Text.Trim(),
                     ItemName = matched.Name,
-                    UnitCost = decimal.Parse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text),
+                    UnitCost = unitCost,
                     ItemId = matched.Id,
                     Quantity = qty,
                     WarrantyMonths = (int)numWarranty.Value,
@@ -361,7 +373,8 @@ namespace TALDARIO.PostalInventory.Native
                     Repository.DB.HistorySheets.Add(ProductHistorySheet.InStock(sn, matched, po));
                 }
 
-                Repository.SaveDatabase();
+                try { Repository.SaveDatabase(); }
+                catch { matched.Stock -= qty; Repository.DB.Purchases.Remove(po); Repository.DB.StockMovements.Remove(le); Repository.DB.HistorySheets.RemoveAll(h => Array.IndexOf(serials, h.SerialNumber) >= 0); throw; }
                 dlg.Close();
                 ShowTab("purchases");
             });

@@ -62,8 +62,10 @@ namespace TALDARIO.PostalInventory.Native
                         {
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        if (!this.IsDisposed && this.IsHandleCreated)
+                            this.BeginInvoke(new MethodInvoker(() => MessageBox.Show("The OTP email could not be sent to " + targetEmail + ".\n\n" + ex.Message + "\n\nPlease check the Server URL in Office Profile and use 'Resend Code'.", "OTP Not Sent", MessageBoxButtons.OK, MessageBoxIcon.Warning)));
                     }
                 });
 

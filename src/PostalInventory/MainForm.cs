@@ -361,8 +361,7 @@ namespace TALDARIO.PostalInventory.Native
                     }
 
                     int allottedCount = Repository.DB.HistorySheets.FindAll(h => !string.IsNullOrEmpty(h.SuppliedOffice)
-                        && (h.SuppliedOffice.Equals(off.Name, StringComparison.OrdinalIgnoreCase) ||
-                            h.SuppliedOffice.StartsWith(off.Name, StringComparison.OrdinalIgnoreCase))).Count;
+                        && h.SuppliedOffice.Equals(off.Name, StringComparison.OrdinalIgnoreCase)).Count;
 
                     int rowIdx = gridOffices.Rows.Add(
                         off.Name,

@@ -118,7 +118,7 @@ namespace TALDARIO.PostalInventory.Native
 
                 foreach (var serial in vSerials) {
                     foreach (var s in Repository.DB.HistorySheets) {
-                        if (s.SerialNumber == serial) {
+                        if (s.SerialNumber == serial && s.ItemId == selected.Id && (s.Status == "IN_STOCK" || s.Status == "In Store")) {
                             s.Status = "ACTIVE_AT_OFFICE";
                             s.SupplyDate = dtp.Value.ToString("yyyy-MM-dd");
                             s.SuppliedOffice = dispatchOffice;
@@ -157,8 +157,8 @@ namespace TALDARIO.PostalInventory.Native
             string div = Repository.DB.Settings.DivisionName;
             if (string.IsNullOrWhiteSpace(div)) div = Repository.DB.Settings.OfficeName;
             if (string.IsNullOrWhiteSpace(div)) return "Bhagalpur";
-            string city = div;
-            if (div.Contains(",")) city = div.Split(',')[0].Trim();
+            string city = div.Replace("O/o the Superintendent of Post Offices,", "").Trim();
+            if (city.Contains(",")) city = city.Split(',')[0].Trim();
             string cleaned = city.Replace("Postal Division", "").Replace("Division", "").Replace("Head Post Office", "").Replace("Sub Post Office", "").Replace("Dn", "").Replace("O/o the Superintendent of Post Offices,", "").Trim();
             if (cleaned.EndsWith(" HO", StringComparison.OrdinalIgnoreCase)) cleaned = cleaned.Substring(0, cleaned.Length - 3).Trim();
             if (cleaned.EndsWith(" SO", StringComparison.OrdinalIgnoreCase)) cleaned = cleaned.Substring(0, cleaned.Length - 3).Trim();

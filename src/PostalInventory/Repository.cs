@@ -186,81 +186,88 @@ namespace TALDARIO.PostalInventory
 
         public static void LoadRealisticSampleData()
         {
-            DB.Categories = new List<Category>
+            // The background sync serializes DB under this lock: no list changes mid-snapshot.
+            lock (DB)
             {
-                new Category { Id = "cat-it", Code = "ITH", Name = "IT Hardware & Peripherals", Description = "Desktop POS terminals, barcode scanners and UPS units for counters", Active = true },
-                new Category { Id = "cat-prn", Code = "PRN", Name = "Printing Devices", Description = "Passbook and thermal receipt printers", Active = true }
-            };
-            DB.Items = new List<ItemMaster>
-            {
-                new ItemMaster { Id = "itm-hp", CategoryId = "cat-it", Name = "HP ProDesk POS Desktop", Make = "HP", Model = "ProDesk 400 G9" },
-                new ItemMaster { Id = "itm-scn", CategoryId = "cat-it", Name = "Barcode Scanner", Make = "Honeywell", Model = "Voyager 1250g" },
-                new ItemMaster { Id = "itm-ups", CategoryId = "cat-it", Name = "UPS 1 KVA", Make = "APC", Model = "BX1100C-IN" },
-                new ItemMaster { Id = "itm-eps", CategoryId = "cat-prn", Name = "Epson Passbook Printer", Make = "Epson", Model = "PLQ-35" },
-                new ItemMaster { Id = "itm-tvs", CategoryId = "cat-prn", Name = "TVS Thermal Receipt Printer", Make = "TVS", Model = "RP 3160 Gold" }
-            };
-            foreach (var it in DB.Items) { it.Type = "Standard"; it.Unit = "Nos"; it.ReorderLevel = 1; it.CreatedAt = "2026-01-05"; }
-            DB.AttachedOffices = new List<AttachedOffice>
-            {
-                new AttachedOffice { Name = "Alavil SO", Type = "SO", Pincode = "670008", OfficerInCharge = "S. T. Kumar", Designation = "Sub Postmaster (SPM)", ContactPhone = "9000000001", ContactEmail = "alavil.so@postoffice.example", Address = "Alavil Main Road, Kannur - 670008", Active = true },
-                new AttachedOffice { Name = "Chovva SO", Type = "SO", Pincode = "670006", OfficerInCharge = "R. V. Nair", Designation = "Sub Postmaster (SPM)", ContactPhone = "9000000002", ContactEmail = "chovva.so@postoffice.example", Address = "South Bazaar, Chovva, Kannur - 670006", Active = true },
-                new AttachedOffice { Name = "Payyanur HO", Type = "HO", Pincode = "670307", OfficerInCharge = "K. P. Menon", Designation = "Postmaster (HSG-I)", ContactPhone = "9000000003", ContactEmail = "payyanur.ho@postoffice.example", Address = "Main Road, Payyanur, Kannur - 670307", Active = true }
-            };
-            DB.Purchases = new List<PurchaseOrder>();
-            DB.StockMovements = new List<StockMovement>();
-            DB.Supplies = new List<SupplyDispatch>();
-            DB.HistorySheets = new List<ProductHistorySheet>();
-
-            Action<string, string, string, string, string, decimal, int, string> purchase = (itemId, date, gem, inv, supplier, cost, warranty, serialPrefix) =>
-            {
-                var item = DB.Items.First(i => i.Id == itemId);
-                var serials = Enumerable.Range(1, 3).Select(n => serialPrefix + n.ToString("D3")).ToList();
-                item.Stock += serials.Count;
-                var po = new PurchaseOrder { Id = "pur-" + inv, PurchaseDate = date, GemOrderNo = gem, InvoiceNo = inv, Supplier = supplier, InvoiceAmount = cost * serials.Count, ItemId = itemId, ItemName = item.Name, Quantity = serials.Count, UnitCost = cost, WarrantyMonths = warranty, SerialNumbers = serials };
-                DB.Purchases.Insert(0, po);
-                DB.StockMovements.Insert(0, new StockMovement { Id = "mov-" + inv, Timestamp = date, Type = "Inward", ItemId = itemId, ItemName = item.Name, Change = serials.Count, BalanceAfter = item.Stock, RefNo = gem, Office = "Divisional Store", SerialNumbers = serials });
-                foreach (var sn in serials) DB.HistorySheets.Add(ProductHistorySheet.InStock(sn, item, po));
-            };
-            Action<string, string, string, string[]> supply = (date, letter, office, serials) =>
-            {
-                var sheets = DB.HistorySheets.Where(h => serials.Contains(h.SerialNumber)).ToList();
-                var item = DB.Items.First(i => i.Id == sheets[0].ItemId);
-                item.Stock -= sheets.Count;
-                foreach (var h in sheets)
+                DB.Categories = new List<Category>
                 {
-                    h.Status = "ACTIVE_AT_OFFICE";
-                    h.SupplyDate = date;
-                    h.SuppliedOffice = office;
-                    h.Timeline.Add(new TimelineEntry { Date = date, Event = "Dispatched and supplied to " + office + " vide Supply Letter No: " + letter + "." });
-                }
-                DB.Supplies.Insert(0, new SupplyDispatch { Id = "sup-" + letter.Replace('/', '-'), DispatchDate = date, LetterNumber = letter, TargetOffice = office, Remarks = "Sanctioned for counter operations", ItemId = item.Id, ItemName = item.Name, Quantity = sheets.Count, SerialNumbers = serials.ToList(), CreatedAt = date });
-                DB.StockMovements.Insert(0, new StockMovement { Id = "mov-" + letter.Replace('/', '-'), Timestamp = date, Type = "Outward", ItemId = item.Id, ItemName = item.Name, Change = -sheets.Count, BalanceAfter = item.Stock, RefNo = letter, Office = office, SerialNumbers = serials.ToList() });
-            };
+                    new Category { Id = "cat-it", Code = "ITH", Name = "IT Hardware & Peripherals", Description = "Desktop POS terminals, barcode scanners and UPS units for counters", Active = true },
+                    new Category { Id = "cat-prn", Code = "PRN", Name = "Printing Devices", Description = "Passbook and thermal receipt printers", Active = true }
+                };
+                DB.Items = new List<ItemMaster>
+                {
+                    new ItemMaster { Id = "itm-hp", CategoryId = "cat-it", Name = "HP ProDesk POS Desktop", Make = "HP", Model = "ProDesk 400 G9" },
+                    new ItemMaster { Id = "itm-scn", CategoryId = "cat-it", Name = "Barcode Scanner", Make = "Honeywell", Model = "Voyager 1250g" },
+                    new ItemMaster { Id = "itm-ups", CategoryId = "cat-it", Name = "UPS 1 KVA", Make = "APC", Model = "BX1100C-IN" },
+                    new ItemMaster { Id = "itm-eps", CategoryId = "cat-prn", Name = "Epson Passbook Printer", Make = "Epson", Model = "PLQ-35" },
+                    new ItemMaster { Id = "itm-tvs", CategoryId = "cat-prn", Name = "TVS Thermal Receipt Printer", Make = "TVS", Model = "RP 3160 Gold" }
+                };
+                foreach (var it in DB.Items) { it.Type = "Standard"; it.Unit = "Nos"; it.ReorderLevel = 1; it.CreatedAt = "2026-01-05"; }
+                DB.AttachedOffices = new List<AttachedOffice>
+                {
+                    new AttachedOffice { Name = "Alavil SO", Type = "SO", Pincode = "670008", OfficerInCharge = "S. T. Kumar", Designation = "Sub Postmaster (SPM)", ContactPhone = "9000000001", ContactEmail = "alavil.so@postoffice.example", Address = "Alavil Main Road, Kannur - 670008", Active = true },
+                    new AttachedOffice { Name = "Chovva SO", Type = "SO", Pincode = "670006", OfficerInCharge = "R. V. Nair", Designation = "Sub Postmaster (SPM)", ContactPhone = "9000000002", ContactEmail = "chovva.so@postoffice.example", Address = "South Bazaar, Chovva, Kannur - 670006", Active = true },
+                    new AttachedOffice { Name = "Payyanur HO", Type = "HO", Pincode = "670307", OfficerInCharge = "K. P. Menon", Designation = "Postmaster (HSG-I)", ContactPhone = "9000000003", ContactEmail = "payyanur.ho@postoffice.example", Address = "Main Road, Payyanur, Kannur - 670307", Active = true }
+                };
+                DB.Purchases = new List<PurchaseOrder>();
+                DB.StockMovements = new List<StockMovement>();
+                DB.Supplies = new List<SupplyDispatch>();
+                DB.HistorySheets = new List<ProductHistorySheet>();
 
-            purchase("itm-hp", "2026-01-12", "GEMC-511687712345001", "INV-2026-8812", "Hewlett Packard India Sales Pvt Ltd", 52000m, 36, "SN-HP-2026-");
-            purchase("itm-scn", "2026-01-20", "GEMC-511687712345002", "INV-2026-8857", "Honeywell Automation India Ltd", 6500m, 12, "SN-HON-2026-");
-            purchase("itm-ups", "2026-02-03", "GEMC-511687712345003", "INV-2026-9021", "Schneider Electric IT Business India", 5800m, 24, "SN-APC-2026-");
-            purchase("itm-eps", "2026-02-10", "GEMC-511687712345004", "INV-2026-9104", "Epson India Pvt Ltd", 21500m, 12, "SN-EPS-2026-");
-            purchase("itm-tvs", "2026-02-18", "GEMC-511687712345005", "INV-2026-9188", "TVS Electronics Ltd", 9800m, 12, "SN-TVS-2026-");
-            supply("2026-02-20", "INV/SUPPLY/2026/01", "Alavil SO", new[] { "SN-HP-2026-001" });
-            supply("2026-02-25", "INV/SUPPLY/2026/02", "Chovva SO", new[] { "SN-EPS-2026-001" });
-            supply("2026-03-02", "INV/SUPPLY/2026/03", "Payyanur HO", new[] { "SN-HON-2026-001", "SN-HON-2026-002" });
-            supply("2026-03-05", "INV/SUPPLY/2026/04", "Alavil SO", new[] { "SN-APC-2026-001" });
+                Action<string, string, string, string, string, decimal, int, string> purchase = (itemId, date, gem, inv, supplier, cost, warranty, serialPrefix) =>
+                {
+                    var item = DB.Items.First(i => i.Id == itemId);
+                    var serials = Enumerable.Range(1, 3).Select(n => serialPrefix + n.ToString("D3")).ToList();
+                    item.Stock += serials.Count;
+                    var po = new PurchaseOrder { Id = "pur-" + inv, PurchaseDate = date, GemOrderNo = gem, InvoiceNo = inv, Supplier = supplier, InvoiceAmount = cost * serials.Count, ItemId = itemId, ItemName = item.Name, Quantity = serials.Count, UnitCost = cost, WarrantyMonths = warranty, SerialNumbers = serials };
+                    DB.Purchases.Insert(0, po);
+                    DB.StockMovements.Insert(0, new StockMovement { Id = "mov-" + inv, Timestamp = date, Type = "Inward", ItemId = itemId, ItemName = item.Name, Change = serials.Count, BalanceAfter = item.Stock, RefNo = gem, Office = "Divisional Store", SerialNumbers = serials });
+                    foreach (var sn in serials) DB.HistorySheets.Add(ProductHistorySheet.InStock(sn, item, po));
+                };
+                Action<string, string, string, string[]> supply = (date, letter, office, serials) =>
+                {
+                    var sheets = DB.HistorySheets.Where(h => serials.Contains(h.SerialNumber)).ToList();
+                    var item = DB.Items.First(i => i.Id == sheets[0].ItemId);
+                    item.Stock -= sheets.Count;
+                    foreach (var h in sheets)
+                    {
+                        h.Status = "ACTIVE_AT_OFFICE";
+                        h.SupplyDate = date;
+                        h.SuppliedOffice = office;
+                        h.Timeline.Add(new TimelineEntry { Date = date, Event = "Dispatched and supplied to " + office + " vide Supply Letter No: " + letter + "." });
+                    }
+                    DB.Supplies.Insert(0, new SupplyDispatch { Id = "sup-" + letter.Replace('/', '-'), DispatchDate = date, LetterNumber = letter, TargetOffice = office, Remarks = "Sanctioned for counter operations", ItemId = item.Id, ItemName = item.Name, Quantity = sheets.Count, SerialNumbers = serials.ToList(), CreatedAt = date });
+                    DB.StockMovements.Insert(0, new StockMovement { Id = "mov-" + letter.Replace('/', '-'), Timestamp = date, Type = "Outward", ItemId = item.Id, ItemName = item.Name, Change = -sheets.Count, BalanceAfter = item.Stock, RefNo = letter, Office = office, SerialNumbers = serials.ToList() });
+                };
 
-            SyncOfficeNamesList();
+                purchase("itm-hp", "2026-01-12", "GEMC-511687712345001", "INV-2026-8812", "Hewlett Packard India Sales Pvt Ltd", 52000m, 36, "SN-HP-2026-");
+                purchase("itm-scn", "2026-01-20", "GEMC-511687712345002", "INV-2026-8857", "Honeywell Automation India Ltd", 6500m, 12, "SN-HON-2026-");
+                purchase("itm-ups", "2026-02-03", "GEMC-511687712345003", "INV-2026-9021", "Schneider Electric IT Business India", 5800m, 24, "SN-APC-2026-");
+                purchase("itm-eps", "2026-02-10", "GEMC-511687712345004", "INV-2026-9104", "Epson India Pvt Ltd", 21500m, 12, "SN-EPS-2026-");
+                purchase("itm-tvs", "2026-02-18", "GEMC-511687712345005", "INV-2026-9188", "TVS Electronics Ltd", 9800m, 12, "SN-TVS-2026-");
+                supply("2026-02-20", "INV/SUPPLY/2026/01", "Alavil SO", new[] { "SN-HP-2026-001" });
+                supply("2026-02-25", "INV/SUPPLY/2026/02", "Chovva SO", new[] { "SN-EPS-2026-001" });
+                supply("2026-03-02", "INV/SUPPLY/2026/03", "Payyanur HO", new[] { "SN-HON-2026-001", "SN-HON-2026-002" });
+                supply("2026-03-05", "INV/SUPPLY/2026/04", "Alavil SO", new[] { "SN-APC-2026-001" });
+
+                SyncOfficeNamesList();
+            }
             SaveDatabase();
         }
 
         public static void ResetToBlankSlate()
         {
-            DB.Categories.Clear();
-            DB.Items.Clear();
-            DB.Purchases.Clear();
-            DB.StockMovements.Clear();
-            DB.Supplies.Clear();
-            DB.HistorySheets.Clear();
-            DB.AttachedOffices.Clear();
-            DB.Offices.Clear();
+            lock (DB)
+            {
+                DB.Categories.Clear();
+                DB.Items.Clear();
+                DB.Purchases.Clear();
+                DB.StockMovements.Clear();
+                DB.Supplies.Clear();
+                DB.HistorySheets.Clear();
+                DB.AttachedOffices.Clear();
+                DB.Offices.Clear();
+            }
             SaveDatabase();
         }
 

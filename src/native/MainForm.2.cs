@@ -14,6 +14,8 @@ namespace TALDARIO.PostalInventory.Native
             PrintDocument pd = new PrintDocument();
             pd.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169); // Standard A4 size
             pd.DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
+            int nextSerial = 0;
+            pd.BeginPrint += (sender, e) => nextSerial = 0;
 
             pd.PrintPage += (sender, e) =>
             {
@@ -21,15 +23,15 @@ namespace TALDARIO.PostalInventory.Native
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-                Font fontHindiTitle = new Font("Nirmala UI", 14f, FontStyle.Bold);
-                Font fontEnglishTitle = new Font("Times New Roman", 16f, FontStyle.Bold);
-                Font fontHindiOffice = new Font("Nirmala UI", 13.5f, FontStyle.Bold);
-                Font fontEnglishOffice = new Font("Times New Roman", 15f, FontStyle.Bold);
-                Font fontSubject = new Font("Times New Roman", 11.5f, FontStyle.Bold);
-                Font fontBody = new Font("Times New Roman", 11f, FontStyle.Regular);
-                Font fontFooterNote = new Font("Times New Roman", 13f, FontStyle.Bold);
-                Font fontTableHeader = new Font("Times New Roman", 10.5f, FontStyle.Bold);
-                Font fontTableBody = new Font("Times New Roman", 10f, FontStyle.Regular);
+                using Font fontHindiTitle = new Font("Nirmala UI", 14f, FontStyle.Bold);
+                using Font fontEnglishTitle = new Font("Times New Roman", 16f, FontStyle.Bold);
+                using Font fontHindiOffice = new Font("Nirmala UI", 13.5f, FontStyle.Bold);
+                using Font fontEnglishOffice = new Font("Times New Roman", 15f, FontStyle.Bold);
+                using Font fontSubject = new Font("Times New Roman", 11.5f, FontStyle.Bold);
+                using Font fontBody = new Font("Times New Roman", 11f, FontStyle.Regular);
+                using Font fontFooterNote = new Font("Times New Roman", 13f, FontStyle.Bold);
+                using Font fontTableHeader = new Font("Times New Roman", 10.5f, FontStyle.Bold);
+                using Font fontTableBody = new Font("Times New Roman", 10f, FontStyle.Regular);
 
                 int marginLeft = e.MarginBounds.Left;
                 int marginTop = e.MarginBounds.Top;
@@ -113,9 +115,10 @@ namespace TALDARIO.PostalInventory.Native
 
                 if (sup.SerialNumbers != null && sup.SerialNumbers.Count > 0)
                 {
-                    for (int i = 0; i < sup.SerialNumbers.Count; i++)
+                    for (int i = nextSerial; i < sup.SerialNumbers.Count; i++)
                     {
                         int serialRowH = 28;
+                        if (marginTop + serialRowH > e.MarginBounds.Bottom) { nextSerial = i; e.HasMorePages = true; return; }
                         g.DrawRectangle(Pens.Black, tableX, marginTop, marginWidth, serialRowH);
                         g.DrawLine(Pens.Black, tableX + col1, marginTop, tableX + col1, marginTop + serialRowH);
                         g.DrawLine(Pens.Black, tableX + col1 + col2, marginTop, tableX + col1 + col2, marginTop + serialRowH);
@@ -160,6 +163,7 @@ namespace TALDARIO.PostalInventory.Native
                     marginTop += singleRowH;
                 }
 
+                if (marginTop + 110 > e.MarginBounds.Bottom) { nextSerial = sup.SerialNumbers.Count; e.HasMorePages = true; return; }
                 marginTop += 18;
                 g.DrawString("Kindly maintain history sheets and arrange to return the old.", fontFooterNote, Brushes.Black, marginLeft, marginTop);
                 marginTop += 50;
@@ -302,16 +306,18 @@ namespace TALDARIO.PostalInventory.Native
             PrintDocument pd = new PrintDocument();
             pd.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169);
             pd.DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
+            int nextEntry = 0;
+            pd.BeginPrint += (sender, e) => nextEntry = 0;
 
             pd.PrintPage += (sender, e) =>
             {
                 Graphics g = e.Graphics;
-                Font fontMinistry = new Font("Times New Roman", 13f, FontStyle.Bold);
-                Font fontBody = new Font("Times New Roman", 10.5f, FontStyle.Regular);
-                Font fontHeading = new Font("Times New Roman", 10.5f, FontStyle.Bold);
-                Font fontTableBody = new Font("Times New Roman", 10f, FontStyle.Regular);
-                Font fontSerialBox = new Font("Segoe UI", 9f, FontStyle.Regular);
-                Font fontSerialBoxBold = new Font("Segoe UI", 9f, FontStyle.Bold);
+                using Font fontMinistry = new Font("Times New Roman", 13f, FontStyle.Bold);
+                using Font fontBody = new Font("Times New Roman", 10.5f, FontStyle.Regular);
+                using Font fontHeading = new Font("Times New Roman", 10.5f, FontStyle.Bold);
+                using Font fontTableBody = new Font("Times New Roman", 10f, FontStyle.Regular);
+                using Font fontSerialBox = new Font("Segoe UI", 9f, FontStyle.Regular);
+                using Font fontSerialBoxBold = new Font("Segoe UI", 9f, FontStyle.Bold);
 
                 int left = e.MarginBounds.Left;
                 int top = e.MarginBounds.Top;
@@ -372,6 +378,8 @@ namespace TALDARIO.PostalInventory.Native
                 int slNo = 1;
                 foreach (TimelineEntry te in h.Timeline)
                 {
+                    if (slNo <= nextEntry) { slNo++; continue; }
+                    if (tableTop + 24 > e.MarginBounds.Bottom) { nextEntry = slNo - 1; e.HasMorePages = true; return; }
                     g.DrawRectangle(Pens.Black, left, tableTop, width, 24);
                     g.DrawString(slNo.ToString(), fontSerialBox, Brushes.Black, left + 8, tableTop + 4);
                     g.DrawString(te.Date, fontSerialBox, Brushes.Black, left + 40, tableTop + 4);
@@ -380,6 +388,7 @@ namespace TALDARIO.PostalInventory.Native
                     slNo++;
                 }
 
+                if (tableTop + 160 > e.MarginBounds.Bottom) { nextEntry = h.Timeline.Count; e.HasMorePages = true; return; }
                 tableTop += 30;
                 g.DrawString("Departmental Instructions:", fontHeading, Brushes.Black, left, tableTop);
                 tableTop += 18;
@@ -409,6 +418,8 @@ namespace TALDARIO.PostalInventory.Native
         private void PrintStockRegister()
         {
             PrintDocument pd = new PrintDocument();
+            int nextItem = 0;
+            pd.BeginPrint += (sender, e) => nextItem = 0;
             pd.PrintPage += (sender, e) =>
             {
                 Graphics g = e.Graphics;
@@ -418,7 +429,7 @@ namespace TALDARIO.PostalInventory.Native
 
                 g.DrawString("DEPARTMENT OF POSTS - DIVISIONAL STOCK REGISTER", new Font("Segoe UI", 12f, FontStyle.Bold), Brushes.Black, left, top);
                 top += 24;
-                g.DrawString((Repository.DB.Settings.DivisionName + " • " + DateTime.UtcNow.ToShortDateString()), new Font("Segoe UI", 9f), Brushes.Gray, left, top);
+                g.DrawString((Repository.DB.Settings.DivisionName + " • " + DateTime.Now.ToShortDateString()), new Font("Segoe UI", 9f), Brushes.Gray, left, top);
                 top += 26;
 
                 g.DrawLine(Pens.Black, left, top, left + width, top);
@@ -431,15 +442,18 @@ namespace TALDARIO.PostalInventory.Native
                 g.DrawString("Reorder", new Font("Segoe UI", 9f, FontStyle.Bold), Brushes.Black, left + 530, rowTop);
                 rowTop += 20;
 
-                foreach (ItemMaster itm in DB.Items)
+                using Font rowFont = new Font("Segoe UI", 8.5f), rowBoldFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                for (int i = nextItem; i < DB.Items.Count; i++)
                 {
+                    ItemMaster itm = DB.Items[i];
+                    if (rowTop + 18 > e.MarginBounds.Bottom) { nextItem = i; e.HasMorePages = true; return; }
                     Category cat = DB.Categories.Find(c => c.Id == itm.CategoryId);
                     string catName = cat != null ? cat.Name : "General";
 
-                    g.DrawString(itm.Name, new Font("Segoe UI", 8.5f), Brushes.Black, left, rowTop);
-                    g.DrawString(catName, new Font("Segoe UI", 8.5f), Brushes.Black, left + 320, rowTop);
-                    g.DrawString(itm.Stock + " " + itm.Unit, new Font("Segoe UI", 8.5f, FontStyle.Bold), Brushes.Black, left + 460, rowTop);
-                    g.DrawString(itm.ReorderLevel.ToString(), new Font("Segoe UI", 8.5f), Brushes.Black, left + 530, rowTop);
+                    g.DrawString(itm.Name, rowFont, Brushes.Black, left, rowTop);
+                    g.DrawString(catName, rowFont, Brushes.Black, left + 320, rowTop);
+                    g.DrawString(itm.Stock + " " + itm.Unit, rowBoldFont, Brushes.Black, left + 460, rowTop);
+                    g.DrawString(itm.ReorderLevel.ToString(), rowFont, Brushes.Black, left + 530, rowTop);
                     rowTop += 18;
                 }
             };

@@ -249,6 +249,7 @@ namespace TALDARIO.PostalInventory.Native
                                 string json = sr.ReadToEnd();
                                 var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                                 PostalDatabase? cloudDb = serializer.Deserialize<PostalDatabase>(json);
+                                if (cloudDb == null) throw new InvalidDataException("The server returned an empty backup.");
                                 if (cloudDb != null)
                                 {
                                     bool lockTaken = false;
@@ -441,7 +442,7 @@ namespace TALDARIO.PostalInventory.Native
             paddingSpacer1.BringToFront();
             pnlCloud.BringToFront();
             paddingSpacer2.BringToFront();
-            pnlResetCard.SendToBack();
+            pnlResetCard.BringToFront();
 
             pnlContent!.Controls.Add(container);
         }

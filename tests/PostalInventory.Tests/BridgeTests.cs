@@ -108,9 +108,10 @@ public class BridgeTests
         using (var resp = (HttpWebResponse)req.GetResponse())
         {
             Assert.Equal(200, (int)resp.StatusCode);
-            Assert.Equal("*", resp.Headers["Access-Control-Allow-Origin"]);
+            Assert.Equal("http://localhost:5173", resp.Headers["Access-Control-Allow-Origin"]);
         }
         Assert.Equal(404, Send("GET", "no/such/file.txt").status);
+        Assert.Equal(500, Send("POST", "api/sync", "null").status);
         Assert.Equal((200, "{\"status\":\"success\"}"), Send("POST", "api/inventory", "{\"Categories\":[]}"));
         Assert.Equal("{\"Categories\":[]}", Send("GET", "api/inventory").body);
         Assert.Equal("{\"Categories\":[]}", Send("GET", "api/restore").body);

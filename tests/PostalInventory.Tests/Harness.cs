@@ -137,6 +137,20 @@ public static class Ui
 
     public static Action<Form> Preview = f => { Assert.IsType<PrintPreviewDialog>(f); f.Close(); };
 
+    // A print preview whose document lays out the given number of pages.
+    public static Action<Form> PreviewPages(int pages)
+    {
+        return f =>
+        {
+            var doc = ((PrintPreviewDialog)f).Document;
+            var preview = new System.Drawing.Printing.PreviewPrintController();
+            doc.PrintController = preview;
+            doc.Print();
+            Assert.Equal(pages, preview.GetPreviewPageInfo().Length);
+            f.Close();
+        };
+    }
+
     public static void WaitFor(Func<bool> condition, int ms = 15000)
     {
         var until = DateTime.Now.AddMilliseconds(ms);

@@ -100,6 +100,7 @@ public class InventoryTests
         var db = Ui.Fresh();
         db.Categories.Add(new Category { Id = "cat-1", Code = "ITH", Name = "IT Hardware", Active = true });
         db.Items.Add(new ItemMaster { Id = "itm-1", CategoryId = "cat-1", Name = "Thermal Printer", Make = "TVS", Model = "RP3160", Unit = "Nos" });
+        db.Items.Add(new ItemMaster { Id = "itm-2", CategoryId = "cat-1", Name = "Thermal Printer", Make = "Epson", Unit = "Nos" });
         Form open = null;
         Ui.Run(form =>
         {
@@ -108,11 +109,18 @@ public class InventoryTests
             Assert.Equal("₹" + 3000m.ToString("N0"), Ui.Column(Ui.Grid(form, "gridPurchases"), "Amount").Single());
             Ui.Click(form, "Record GeM Purchase");
             Ui.Click(form, "Record GeM Purchase");
+            Ui.Click(form, "Record GeM Purchase");
+            Ui.Click(form, "Record GeM Purchase");
         },
         Purchase(2, "A1\nA2"),
         f => { open = f; Purchase(2, "B1")(f); }, f => { Ui.Answer("Serial Count Mismatch")(f); open.Close(); },
-        f => { open = f; Purchase(1, "a1")(f); }, f => { Ui.Answer("Duplicate Serial")(f); open.Close(); });
+        f => { open = f; Purchase(1, "a1")(f); }, f => { Ui.Answer("Duplicate Serial")(f); open.Close(); },
+        f => { open = f; Purchase(1, "C1", "abc")(f); }, f => { Ui.Answer("valid unit cost")(f); open.Close(); },
+        f => { Ui.At<ComboBox>(f, 156).SelectedIndex = 1; Purchase(1, "")(f); });
 
+        Assert.Equal(1, db.Items[1].Stock);
+        db.Purchases.RemoveAll(p => p.ItemId == "itm-2");
+        db.StockMovements.RemoveAll(m => m.ItemId == "itm-2");
         var po = db.Purchases.Single();
         Assert.Equal((3000m, 1500m, 36, 2), (po.InvoiceAmount, po.UnitCost, po.WarrantyMonths, db.Items[0].Stock));
         Assert.Equal(new[] { "A1", "A2" }, db.HistorySheets.Select(h => h.SerialNumber));
@@ -175,6 +183,8 @@ public class InventoryTests
     {
         Ui.Fresh();
         Repository.LoadRealisticSampleData();
+        Repository.DB.Settings.DivisionName = "O/o the Superintendent of Post Offices, Kannur Division";
+        Repository.DB.Supplies[0].SerialNumbers.AddRange(Enumerable.Range(2, 40).Select(n => "SN-APC-2026-1" + n.ToString("D2")));
         string doc = Path.Combine(Ui.Root, "letter.doc");
         Ui.Run(form =>
         {
@@ -182,8 +192,9 @@ public class InventoryTests
             Assert.Equal(4, Ui.Grid(form, "gridLetters").Rows.Count);
             Ui.Click(form, "Print Selected Letter");
             Ui.Click(form, "Export Word");
-        }, Ui.Preview, Ui.FileName(doc), Ui.Answer("Letter Exported", "No"));
+        }, Ui.PreviewPages(2), Ui.FileName(doc), Ui.Answer("Letter Exported", "No"));
         string html = File.ReadAllText(doc);
+        Assert.Contains("Dated at Kannur the", html);
         Assert.Contains("INV/SUPPLY/2026/04", html);
         Assert.Contains("SN-APC-2026-001", html);
         Assert.Contains("Alavil SO", html);
@@ -239,7 +250,9 @@ public class InventoryTests
             Assert.Equal(new[] { "Adequate", "Reorder", "Adequate", "Adequate", "Adequate" }, Ui.Column(Ui.Grid(form, "gridReports"), "Status"));
             Ui.Click(form, "Print Stock Register");
             Ui.Click(form, "Export CSV");
-        }, Ui.Preview, Ui.FileName(csv), Ui.Answer("exported successfully"));
+            for (int n = 0; n < 60; n++) Repository.DB.Items.Add(new ItemMaster { Id = "itm-x" + n, Name = "Spare Toner " + n, Unit = "Nos" });
+            Ui.Click(form, "Print Stock Register");
+        }, Ui.PreviewPages(1), Ui.FileName(csv), Ui.Answer("exported successfully"), Ui.PreviewPages(2));
         Assert.Equal(6, File.ReadAllLines(csv).Length);
     }
 }

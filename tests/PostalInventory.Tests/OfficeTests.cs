@@ -29,6 +29,9 @@ public class OfficeTests
             Ui.Click(form, "Print Offices Directory");
             Ui.Click(form, "Export CSV");
             Ui.Click(form, "Delete Office");
+            for (int n = 0; n < 60; n++) db.AttachedOffices.Add(new AttachedOffice { Name = "Branch " + n + " BO", Type = "BO", Active = true });
+            Ui.Click(form, "Print Offices Directory");
+            db.AttachedOffices.Clear();
         },
         f =>
         {
@@ -38,7 +41,7 @@ public class OfficeTests
             Ui.Click(f, "Register Sub-Office");
         },
         f => { Ui.All<CheckBox>(f).Single().Checked = false; Ui.Click(f, "Save Changes"); },
-        Ui.Preview, Ui.FileName(csv), Ui.Answer("exported successfully"), Ui.Answer("Payyanur HO", "Yes"));
+        Ui.PreviewPages(1), Ui.FileName(csv), Ui.Answer("exported successfully"), Ui.Answer("Payyanur HO", "Yes"), Ui.PreviewPages(2));
         Assert.Contains("\"Payyanur HO\",\"HO\",\"670307\"", File.ReadAllText(csv));
         Assert.Empty(db.AttachedOffices);
         Assert.Empty(Repository.DB.Offices);
@@ -114,5 +117,21 @@ public class OfficeTests
             Ui.Click(f, "Verify OTP");
         }, Ui.Answer("Invalid OTP Code!"), Ui.Answer("verified successfully"));
         Assert.True(Repository.DB.Settings.EmailVerified);
+
+        Repository.DB.Settings.EmailVerified = false;
+        Repository.DB.Settings.ServerUrl = "http://localhost:1";
+        Form otp = null;
+        bool told = false;
+        Action<Form> unsent = f =>
+        {
+            if (f.Text.StartsWith("Security Verification")) otp = f;
+            else { Ui.Answer("could not be sent")(f); told = true; }
+            if (otp != null && told) otp.Close();
+        };
+        Ui.Run(form =>
+        {
+            Ui.Call(form, "ShowTab", "settings");
+            Ui.Click(form, "Verify Email OTP");
+        }, unsent, unsent);
     }
 }

@@ -26,6 +26,9 @@ public class StoreTests
             string text = Ui.Text(form);
             foreach (var kpi in new[] { "TOTAL ITEMS", "GeM PROCUREMENT", "SUPPLIES ISSUED", "TRACKED ASSETS", "SUB-OFFICES" }) Assert.Contains(kpi, text);
             Assert.Contains("Record GeM Purchase", text);
+            var dashboard = Ui.All<Button>(form).First(b => b.Text.Contains("Record GeM Purchase"));
+            Ui.Call(form, "ShowTab", "items");
+            Ui.WaitFor(() => dashboard.IsDisposed);
         });
     }
 

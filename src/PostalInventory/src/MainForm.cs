@@ -286,7 +286,7 @@ namespace TALDARIO.PostalInventory.Native
                 btn.ForeColor = isActive ? Color.White : Color.FromArgb(203, 213, 225);
             }
 
-            pnlContent.Controls.Clear();
+            ClearAndDispose(pnlContent);
 
             switch (tabKey)
             {
@@ -309,6 +309,17 @@ namespace TALDARIO.PostalInventory.Native
         private void RefreshActiveView()
         {
             ShowTab(activeTab);
+        }
+
+        // Removes a view's controls and disposes them once the event under way (perhaps one of their own clicks) has returned.
+        private void ClearAndDispose(Control parent)
+        {
+            var old = new Control[parent.Controls.Count];
+            parent.Controls.CopyTo(old, 0);
+            parent.Controls.Clear();
+            if (old.Length == 0) return;
+            if (IsHandleCreated) BeginInvoke(new MethodInvoker(() => { foreach (var c in old) c.Dispose(); }));
+            else foreach (var c in old) c.Dispose();
         }
 
         private void RenderDashboardView()

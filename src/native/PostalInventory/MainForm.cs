@@ -248,7 +248,8 @@ namespace TALDARIO.PostalInventory.Native {
             for (int i = 0; i < line.Length; i++) {
                 char c = line[i];
                 if (c == '"') {
-                    inQuotes = !inQuotes;
+                    if (inQuotes && i + 1 < line.Length && line[i + 1] == '"') { sb.Append(c); i++; }
+                    else inQuotes = !inQuotes;
                 } else if (c == ',' && !inQuotes) {
                     result.Add(sb.ToString().Trim());
                     sb.Clear();
@@ -262,20 +263,22 @@ namespace TALDARIO.PostalInventory.Native {
 
         private void PrintOfficesDirectory() {
             if (Repository.DB.AttachedOffices == null || Repository.DB.AttachedOffices.Count == 0) { MessageBox.Show("No attached offices found to print.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            PrintDocument pd = new PrintDocument();
+            using PrintDocument pd = new PrintDocument();
             pd.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169);
             pd.DefaultPageSettings.Margins = new Margins(40, 40, 40, 40);
+            int nextOffice = 0;
+            pd.BeginPrint += (s, ev) => nextOffice = 0;
 
             pd.PrintPage += (s, ev) => {
                 Graphics g = ev.Graphics;
                 int left = ev.MarginBounds.Left; int top = ev.MarginBounds.Top; int w = ev.MarginBounds.Width;
-                Font headFont = new Font("Times New Roman", 13f, FontStyle.Bold);
-                Font subFont = new Font("Times New Roman", 9.5f, FontStyle.Regular);
-                Font titleFont = new Font("Segoe UI", 11f, FontStyle.Bold);
-                Font cellFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-                Font rowFont = new Font("Segoe UI", 8f, FontStyle.Regular);
+                using Font headFont = new Font("Times New Roman", 13f, FontStyle.Bold);
+                using Font subFont = new Font("Times New Roman", 9.5f, FontStyle.Regular);
+                using Font titleFont = new Font("Segoe UI", 11f, FontStyle.Bold);
+                using Font cellFont = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+                using Font rowFont = new Font("Segoe UI", 8f, FontStyle.Regular);
 
-                StringFormat centerFormat = new StringFormat { Alignment = StringAlignment.Center };
+                using StringFormat centerFormat = new StringFormat { Alignment = StringAlignment.Center };
                 g.DrawString("DEPARTMENT OF POSTS, INDIA", headFont, Brushes.Black, left + w / 2, top, centerFormat); top += 22;
                 g.DrawString(Repository.DB.Settings.OfficeName + " • " + Repository.DB.Settings.Circle, subFont, Brushes.Black, left + w / 2, top, centerFormat); top += 20;
                 g.DrawString("SUBORDINATE OFFICES REGISTER & ASSET JURISDICTION DIRECTORY", titleFont, Brushes.Black, left + w / 2, top, centerFormat); top += 24;
@@ -291,8 +294,10 @@ namespace TALDARIO.PostalInventory.Native {
                 rowY += 20;
                 g.DrawLine(Pens.Gray, left, rowY, left + w, rowY); rowY += 6;
 
-                foreach (AttachedOffice off in Repository.DB.AttachedOffices) {
-                    int ownedCount = Repository.DB.HistorySheets.FindAll(h => !string.IsNullOrEmpty(h.SuppliedOffice) && (h.SuppliedOffice.Equals(off.Name, StringComparison.OrdinalIgnoreCase) || h.SuppliedOffice.StartsWith(off.Name, StringComparison.OrdinalIgnoreCase))).Count;
+                for (int i = nextOffice; i < Repository.DB.AttachedOffices.Count; i++) {
+                    AttachedOffice off = Repository.DB.AttachedOffices[i];
+                    if (rowY + 20 > ev.MarginBounds.Bottom) { nextOffice = i; ev.HasMorePages = true; return; }
+                    int ownedCount = Repository.DB.HistorySheets.FindAll(h => !string.IsNullOrEmpty(h.SuppliedOffice) && h.SuppliedOffice.Equals(off.Name, StringComparison.OrdinalIgnoreCase)).Count;
                     g.DrawString(off.Name, rowFont, Brushes.Black, left, rowY);
                     g.DrawString(off.Type, rowFont, Brushes.Black, left + 240, rowY);
                     g.DrawString(off.Pincode, rowFont, Brushes.Black, left + 290, rowY);
@@ -302,6 +307,7 @@ namespace TALDARIO.PostalInventory.Native {
                     rowY += 20;
                 }
 
+                if (rowY + 50 > ev.MarginBounds.Bottom) { nextOffice = Repository.DB.AttachedOffices.Count; ev.HasMorePages = true; return; }
                 rowY += 20; g.DrawLine(Pens.Black, left, rowY, left + w, rowY); rowY += 10;
                 g.DrawString("Total Subordinate Postal Units: " + Repository.DB.AttachedOffices.Count + "  •  Certified by: " + Repository.DB.Settings.UserName + " (" + Repository.DB.Settings.Designation + ")", subFont, Brushes.Black, left, rowY);
             };

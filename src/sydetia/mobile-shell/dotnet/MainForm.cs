@@ -7,7 +7,7 @@ using System.Drawing;
 namespace TALDARIO.PostalInventory.Native {
     public partial class MainForm : Form {
         private void PerformSerialOrInvoiceLookup(string query, Panel pnlResults, TextBox txtQuery) {
-            pnlResults.Controls.Clear();
+            ClearAndDispose(pnlResults);
 
             if (string.IsNullOrEmpty(query)) {
                 Panel pnlInstructions = new Panel {
@@ -380,6 +380,10 @@ namespace TALDARIO.PostalInventory.Native {
                             UseMnemonic = false
                         };
                         btnSer.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
+                        if (currX > 20 && currX + btnSer.PreferredSize.Width > pnlResults.ClientSize.Width - 40) {
+                            currX = 20; currY += 32; pnlCard.Height += 32;
+                            btnSer.Location = new Point(currX, currY);
+                        }
                         btnSer.Click += (s, e) => {
                             if (hist != null) {
                                 ShowAssetHistorySheet(hist);
