@@ -10,10 +10,10 @@ namespace TALDARIO.PostalInventory.Native
 {
     public partial class MainForm : Form
     {
-        private System.Windows.Forms.TextBox AddProfileInput(System.Windows.Forms.Panel pnl, string labelText, string val, int x, int y, int width)
+        private TextBox AddProfileInput(Panel pnl, string labelText, string val, int x, int y, int width)
         {
-            System.Windows.Forms.Label lbl = new System.Windows.Forms.Label { Text = labelText, Location = new System.Drawing.Point(x, y), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(30, 41, 59), UseMnemonic = false };
-            System.Windows.Forms.TextBox txt = new System.Windows.Forms.TextBox { Text = val, Location = new System.Drawing.Point(x, y + 20), Size = new System.Drawing.Size(width, 26), Font = new System.Drawing.Font("Segoe UI", 9.5F) };
+            Label lbl = new Label { Text = labelText, Location = new Point(x, y), AutoSize = true, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(30, 41, 59), UseMnemonic = false };
+            TextBox txt = new TextBox { Text = val, Location = new Point(x, y + 20), Size = new Size(width, 26), Font = new Font("Segoe UI", 9.5F) };
             pnl.Controls.Add(lbl);
             pnl.Controls.Add(txt);
             return txt;
@@ -26,32 +26,32 @@ namespace TALDARIO.PostalInventory.Native
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             bool isEdit = (existing != null);
 
-            using System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Category: " + existing.Name : "Add Category", 450, 310);
+            using Form dlg = CreateModalForm(isEdit ? "Edit Category: " + existing.Name : "Add Category", 450, 310);
 
-            System.Windows.Forms.TextBox txtCode = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 24), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Code ?? "") : "" };
-            System.Windows.Forms.TextBox txtName = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 60), Size = new System.Drawing.Size(260, 24), Text = isEdit ? (existing.Name ?? "") : "" };
-            System.Windows.Forms.TextBox txtDesc = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(140, 96), Size = new System.Drawing.Size(260, 56), Multiline = true, Text = isEdit ? (existing.Description ?? "") : "" };
-            System.Windows.Forms.CheckBox chkActive = new System.Windows.Forms.CheckBox
+            TextBox txtCode = new TextBox { Location = new Point(140, 24), Size = new Size(260, 24), Text = isEdit ? (existing.Code ?? "") : "" };
+            TextBox txtName = new TextBox { Location = new Point(140, 60), Size = new Size(260, 24), Text = isEdit ? (existing.Name ?? "") : "" };
+            TextBox txtDesc = new TextBox { Location = new Point(140, 96), Size = new Size(260, 56), Multiline = true, Text = isEdit ? (existing.Description ?? "") : "" };
+            CheckBox chkActive = new CheckBox
             {
                 Text = "Active Category (Available for item assignment)",
-                Location = new System.Drawing.Point(140, 162),
+                Location = new Point(140, 162),
                 AutoSize = true,
                 Checked = isEdit ? existing.Active : true,
-                Font = new System.Drawing.Font("Segoe UI", 9F)
+                Font = new Font("Segoe UI", 9F)
             };
 
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category Code:", Location = new System.Drawing.Point(20, 26), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Category Code:", Location = new Point(20, 26), AutoSize = true });
             dlg.Controls.Add(txtCode);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category Name:", Location = new System.Drawing.Point(20, 62), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Category Name:", Location = new Point(20, 62), AutoSize = true });
             dlg.Controls.Add(txtName);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Description:", Location = new System.Drawing.Point(20, 98), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Description:", Location = new Point(20, 98), AutoSize = true });
             dlg.Controls.Add(txtDesc);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Status:", Location = new System.Drawing.Point(20, 164), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Status:", Location = new Point(20, 164), AutoSize = true });
             dlg.Controls.Add(chkActive);
 
-            System.Windows.Forms.Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Category", () =>
+            Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Category", () =>
             {
-                if (string.IsNullOrWhiteSpace(txtName.Text)) { System.Windows.Forms.MessageBox.Show("Please enter category name.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+                if (string.IsNullOrWhiteSpace(txtName.Text)) { MessageBox.Show("Please enter category name.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 if (isEdit)
                 {
                     existing.Code = txtCode.Text.Trim().ToUpper();
@@ -74,10 +74,10 @@ namespace TALDARIO.PostalInventory.Native
                 dlg.Close();
                 ShowTab("categories");
             });
-            btnSave.Location = new System.Drawing.Point(140, 208);
+            btnSave.Location = new Point(140, 208);
 
-            System.Windows.Forms.Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
-            btnCancel.Location = new System.Drawing.Point(275, 208);
+            Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
+            btnCancel.Location = new Point(275, 208);
 
             dlg.Controls.Add(btnSave);
             dlg.Controls.Add(btnCancel);
@@ -93,12 +93,12 @@ namespace TALDARIO.PostalInventory.Native
 
             if (assignedCount > 0)
             {
-                System.Windows.Forms.MessageBox.Show("Cannot delete category '" + cat.Name + "' because it is currently assigned to " + assignedCount + " item(s).\n\nPlease reassign or delete those items first, or edit the category and uncheck Active.", "Category In Use", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                MessageBox.Show("Cannot delete category '" + cat.Name + "' because it is currently assigned to " + assignedCount + " item(s).\n\nPlease reassign or delete those items first, or edit the category and uncheck Active.", "Category In Use", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
-            System.Windows.Forms.DialogResult res = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete category '" + cat.Name + "' (" + cat.Code + ")?", "Confirm Delete Category", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
-            if (res == System.Windows.Forms.DialogResult.Yes)
+            DialogResult res = MessageBox.Show("Are you sure you want to delete category '" + cat.Name + "' (" + cat.Code + ")?", "Confirm Delete Category", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (res == DialogResult.Yes)
             {
                 Repository.DB.Categories.Remove(cat);
                 Repository.SaveDatabase();
@@ -113,9 +113,9 @@ namespace TALDARIO.PostalInventory.Native
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             bool isEdit = (existing != null);
 
-            using System.Windows.Forms.Form dlg = CreateModalForm(isEdit ? "Edit Item: " + existing.Name : "Add New Item", 490, isEdit ? 380 : 340);
+            using Form dlg = CreateModalForm(isEdit ? "Edit Item: " + existing.Name : "Add New Item", 490, isEdit ? 380 : 340);
 
-            System.Windows.Forms.ComboBox cmbCat = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(280, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            ComboBox cmbCat = new ComboBox { Location = new Point(160, 20), Size = new Size(280, 24), DropDownStyle = ComboBoxStyle.DropDownList };
             int selectedCatIndex = 0;
             for (int i = 0; i < Repository.DB.Categories.Count; i++)
             {
@@ -125,11 +125,11 @@ namespace TALDARIO.PostalInventory.Native
             }
             if (cmbCat.Items.Count > 0) cmbCat.SelectedIndex = selectedCatIndex;
 
-            System.Windows.Forms.TextBox txtName = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 56), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Name ?? "") : "" };
-            System.Windows.Forms.TextBox txtMake = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 92), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Make ?? "") : "" };
-            System.Windows.Forms.TextBox txtModel = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 128), Size = new System.Drawing.Size(280, 24), Text = isEdit ? (existing.Model ?? "") : "" };
+            TextBox txtName = new TextBox { Location = new Point(160, 56), Size = new Size(280, 24), Text = isEdit ? (existing.Name ?? "") : "" };
+            TextBox txtMake = new TextBox { Location = new Point(160, 92), Size = new Size(280, 24), Text = isEdit ? (existing.Make ?? "") : "" };
+            TextBox txtModel = new TextBox { Location = new Point(160, 128), Size = new Size(280, 24), Text = isEdit ? (existing.Model ?? "") : "" };
 
-            System.Windows.Forms.ComboBox cmbUnit = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 164), Size = new System.Drawing.Size(130, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            ComboBox cmbUnit = new ComboBox { Location = new Point(160, 164), Size = new Size(130, 24), DropDownStyle = ComboBoxStyle.DropDownList };
             cmbUnit.Items.AddRange(new object[] { "Nos", "Sets", "Rolls", "Packets", "Boxes" });
             if (isEdit && !string.IsNullOrEmpty(existing.Unit))
             {
@@ -139,40 +139,40 @@ namespace TALDARIO.PostalInventory.Native
             }
             else cmbUnit.SelectedIndex = 0;
 
-            System.Windows.Forms.NumericUpDown numReorder = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 200), Size = new System.Drawing.Size(90, 24), Minimum = 0, Maximum = 99999, Value = isEdit ? Math.Max(0, existing.ReorderLevel) : 3 };
+            NumericUpDown numReorder = new NumericUpDown { Location = new Point(160, 200), Size = new Size(90, 24), Minimum = 0, Maximum = 99999, Value = isEdit ? Math.Max(0, existing.ReorderLevel) : 3 };
 
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Category:", Location = new System.Drawing.Point(20, 22), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Category:", Location = new Point(20, 22), AutoSize = true });
             dlg.Controls.Add(cmbCat);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Item Name:", Location = new System.Drawing.Point(20, 58), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Item Name:", Location = new Point(20, 58), AutoSize = true });
             dlg.Controls.Add(txtName);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Make / Brand:", Location = new System.Drawing.Point(20, 94), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Make / Brand:", Location = new Point(20, 94), AutoSize = true });
             dlg.Controls.Add(txtMake);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Model No:", Location = new System.Drawing.Point(20, 130), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Model No:", Location = new Point(20, 130), AutoSize = true });
             dlg.Controls.Add(txtModel);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Unit of Measure:", Location = new System.Drawing.Point(20, 166), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Unit of Measure:", Location = new Point(20, 166), AutoSize = true });
             dlg.Controls.Add(cmbUnit);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Reorder Level:", Location = new System.Drawing.Point(20, 202), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Reorder Level:", Location = new Point(20, 202), AutoSize = true });
             dlg.Controls.Add(numReorder);
 
             int footerY = 246;
             if (isEdit)
             {
-                System.Windows.Forms.Label lblMeta = new System.Windows.Forms.Label
+                Label lblMeta = new Label
                 {
                     Text = "Current In-Store Stock: " + existing.Stock + " " + existing.Unit + "  •  Created: " + (existing.CreatedAt ?? "N/A"),
-                    Location = new System.Drawing.Point(20, 238),
+                    Location = new Point(20, 238),
                     AutoSize = true,
-                    ForeColor = System.Drawing.Color.FromArgb(100, 116, 139),
-                    Font = new System.Drawing.Font("Segoe UI", 8.5F, System.Drawing.FontStyle.Italic)
+                    ForeColor = Color.FromArgb(100, 116, 139),
+                    Font = new Font("Segoe UI", 8.5F, FontStyle.Italic)
                 };
                 dlg.Controls.Add(lblMeta);
                 footerY = 276;
             }
 
-            System.Windows.Forms.Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Item", () =>
+            Button btnSave = CreatePrimaryButton(isEdit ? "Save Changes" : "Save Item", () =>
             {
-                if (string.IsNullOrWhiteSpace(txtName.Text)) { System.Windows.Forms.MessageBox.Show("Please enter an item name.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
-                if (cmbCat.SelectedIndex < 0 || cmbCat.SelectedIndex >= Repository.DB.Categories.Count) { System.Windows.Forms.MessageBox.Show("Please select a category.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
+                if (string.IsNullOrWhiteSpace(txtName.Text)) { MessageBox.Show("Please enter an item name.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                if (cmbCat.SelectedIndex < 0 || cmbCat.SelectedIndex >= Repository.DB.Categories.Count) { MessageBox.Show("Please select a category.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
                 Category selCat = Repository.DB.Categories[cmbCat.SelectedIndex];
                 if (isEdit)
@@ -211,10 +211,10 @@ namespace TALDARIO.PostalInventory.Native
                 dlg.Close();
                 ShowTab("items");
             });
-            btnSave.Location = new System.Drawing.Point(160, footerY);
+            btnSave.Location = new Point(160, footerY);
 
-            System.Windows.Forms.Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
-            btnCancel.Location = new System.Drawing.Point(290, footerY);
+            Button btnCancel = CreateSecondaryButton("Cancel", () => dlg.Close());
+            btnCancel.Location = new Point(290, footerY);
 
             dlg.Controls.Add(btnSave);
             dlg.Controls.Add(btnCancel);
@@ -227,16 +227,16 @@ namespace TALDARIO.PostalInventory.Native
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
             if (itm.Stock > 0)
             {
-                System.Windows.Forms.DialogResult warn = System.Windows.Forms.MessageBox.Show(
+                DialogResult warn = MessageBox.Show(
                     "Item '" + itm.Name + "' has an active stock balance of " + itm.Stock + " " + itm.Unit + ".\n\n" +
                     "Deleting this item will remove it from the master catalog. Are you sure you wish to proceed?",
-                    "Item Has Active Stock", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
-                if (warn != System.Windows.Forms.DialogResult.Yes) return;
+                    "Item Has Active Stock", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+                if (warn != DialogResult.Yes) return;
             }
             else
             {
-                System.Windows.Forms.DialogResult res = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete item '" + itm.Name + "'?", "Confirm Delete Item", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
-                if (res != System.Windows.Forms.DialogResult.Yes) return;
+                DialogResult res = MessageBox.Show("Are you sure you want to delete item '" + itm.Name + "'?", "Confirm Delete Item", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                if (res != DialogResult.Yes) return;
             }
 
             Repository.DB.Items.Remove(itm);
@@ -247,54 +247,54 @@ namespace TALDARIO.PostalInventory.Native
         private void OpenAddPurchaseDialog()
         {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
-            using System.Windows.Forms.Form dlg = CreateModalForm("GeM Purchase & Inward Stock Entry", 560, 550);
+            using Form dlg = CreateModalForm("GeM Purchase & Inward Stock Entry", 560, 550);
 
-            System.Windows.Forms.DateTimePicker dtp = new System.Windows.Forms.DateTimePicker { Location = new System.Drawing.Point(160, 20), Size = new System.Drawing.Size(160, 24), Format = System.Windows.Forms.DateTimePickerFormat.Short };
-            System.Windows.Forms.TextBox txtGem = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 54), Size = new System.Drawing.Size(260, 24), Text = "GEMC-" + DateTime.UtcNow.Ticks.ToString().Substring(6) };
-            System.Windows.Forms.TextBox txtInv = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 88), Size = new System.Drawing.Size(260, 24) };
-            System.Windows.Forms.TextBox txtSupp = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 122), Size = new System.Drawing.Size(340, 24) };
+            DateTimePicker dtp = new DateTimePicker { Location = new Point(160, 20), Size = new Size(160, 24), Format = DateTimePickerFormat.Short };
+            TextBox txtGem = new TextBox { Location = new Point(160, 54), Size = new Size(260, 24), Text = "GEMC-" + DateTime.UtcNow.Ticks.ToString().Substring(6) };
+            TextBox txtInv = new TextBox { Location = new Point(160, 88), Size = new Size(260, 24) };
+            TextBox txtSupp = new TextBox { Location = new Point(160, 122), Size = new Size(340, 24) };
 
-            System.Windows.Forms.ComboBox cmbItem = new System.Windows.Forms.ComboBox { Location = new System.Drawing.Point(160, 156), Size = new System.Drawing.Size(340, 24), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            ComboBox cmbItem = new ComboBox { Location = new Point(160, 156), Size = new Size(340, 24), DropDownStyle = ComboBoxStyle.DropDownList };
             foreach (ItemMaster i in Repository.DB.Items) { cmbItem.Items.Add(i.Name); }
             if (cmbItem.Items.Count > 0) cmbItem.SelectedIndex = 0;
 
-            System.Windows.Forms.NumericUpDown numQty = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 190), Size = new System.Drawing.Size(90, 24), Value = 1, Minimum = 1 };
-            System.Windows.Forms.TextBox txtCost = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 224), Size = new System.Drawing.Size(140, 24), Text = "0" };
-            System.Windows.Forms.NumericUpDown numWarranty = new System.Windows.Forms.NumericUpDown { Location = new System.Drawing.Point(160, 258), Size = new System.Drawing.Size(90, 24), Value = 36 };
+            NumericUpDown numQty = new NumericUpDown { Location = new Point(160, 190), Size = new Size(90, 24), Value = 1, Minimum = 1 };
+            TextBox txtCost = new TextBox { Location = new Point(160, 224), Size = new Size(140, 24), Text = "0" };
+            NumericUpDown numWarranty = new NumericUpDown { Location = new Point(160, 258), Size = new Size(90, 24), Value = 36 };
 
-            System.Windows.Forms.TextBox txtSerials = new System.Windows.Forms.TextBox { Location = new System.Drawing.Point(160, 292), Size = new System.Drawing.Size(340, 110), Multiline = true, ScrollBars = System.Windows.Forms.ScrollBars.Vertical, Font = new System.Drawing.Font("Consolas", 9F) };
-            System.Windows.Forms.Label lblSerials = new System.Windows.Forms.Label { Text = "Serial Numbers:\n(1 per line):", Location = new System.Drawing.Point(20, 294), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 9F) };
-            System.Windows.Forms.Label lblSerialHint = new System.Windows.Forms.Label { Text = "💡 Optional: 1 serial per line (count must match quantity for hardware).", Location = new System.Drawing.Point(160, 408), AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 8F, System.Drawing.FontStyle.Italic), ForeColor = System.Drawing.Color.FromArgb(100, 116, 139) };
+            TextBox txtSerials = new TextBox { Location = new Point(160, 292), Size = new Size(340, 110), Multiline = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Consolas", 9F) };
+            Label lblSerials = new Label { Text = "Serial Numbers:\n(1 per line):", Location = new Point(20, 294), AutoSize = true, Font = new Font("Segoe UI", 9F) };
+            Label lblSerialHint = new Label { Text = "💡 Optional: 1 serial per line (count must match quantity for hardware).", Location = new Point(160, 408), AutoSize = true, Font = new Font("Segoe UI", 8F, FontStyle.Italic), ForeColor = Color.FromArgb(100, 116, 139) };
 
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Date of Purchase:", Location = new System.Drawing.Point(20, 22), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Date of Purchase:", Location = new Point(20, 22), AutoSize = true });
             dlg.Controls.Add(dtp);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "GeM Order No:", Location = new System.Drawing.Point(20, 56), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "GeM Order No:", Location = new Point(20, 56), AutoSize = true });
             dlg.Controls.Add(txtGem);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Invoice / Ref No:", Location = new System.Drawing.Point(20, 90), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Invoice / Ref No:", Location = new Point(20, 90), AutoSize = true });
             dlg.Controls.Add(txtInv);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Supplier / Vendor:", Location = new System.Drawing.Point(20, 124), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Supplier / Vendor:", Location = new Point(20, 124), AutoSize = true });
             dlg.Controls.Add(txtSupp);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Select Item:", Location = new System.Drawing.Point(20, 158), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Select Item:", Location = new Point(20, 158), AutoSize = true });
             dlg.Controls.Add(cmbItem);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Quantity:", Location = new System.Drawing.Point(20, 192), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Quantity:", Location = new Point(20, 192), AutoSize = true });
             dlg.Controls.Add(numQty);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Unit Cost (₹):", Location = new System.Drawing.Point(20, 226), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Unit Cost (₹):", Location = new Point(20, 226), AutoSize = true });
             dlg.Controls.Add(txtCost);
-            dlg.Controls.Add(new System.Windows.Forms.Label { Text = "Warranty (Months):", Location = new System.Drawing.Point(20, 260), AutoSize = true });
+            dlg.Controls.Add(new Label { Text = "Warranty (Months):", Location = new Point(20, 260), AutoSize = true });
             dlg.Controls.Add(numWarranty);
             dlg.Controls.Add(lblSerials);
             dlg.Controls.Add(txtSerials);
             dlg.Controls.Add(lblSerialHint);
 
-            System.Windows.Forms.Button btnCommit = CreatePrimaryButton("Commit Stock Inward", () =>
+            Button btnCommit = CreatePrimaryButton("Commit Stock Inward", () =>
             {
                 string itmName = (string)cmbItem.SelectedItem;
-                if (string.IsNullOrEmpty(itmName)) { System.Windows.Forms.MessageBox.Show("Please select an item."); return; }
+                if (string.IsNullOrEmpty(itmName)) { MessageBox.Show("Please select an item."); return; }
                 if (itmName.Equals("Add New Item...", StringComparison.OrdinalIgnoreCase)) { dlg.Close(); OpenAddItemDialog(); return; }
 
                 // The list holds every item in order, so the selected index names the item even where two share a name
                 ItemMaster matched = cmbItem.SelectedIndex < Repository.DB.Items.Count ? Repository.DB.Items[cmbItem.SelectedIndex] : null;
-                if (matched == null) { System.Windows.Forms.MessageBox.Show("Selected item not found."); return; }
+                if (matched == null) { MessageBox.Show("Selected item not found."); return; }
 
                 int qty = (int)numQty.Value;
                 string[] serials = txtSerials.Text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -302,7 +302,7 @@ namespace TALDARIO.PostalInventory.Native
 
                 if (serials.Length > 0 && serials.Length != qty)
                 {
-                    System.Windows.Forms.MessageBox.Show("You have entered " + serials.Length + " serial numbers, but quantity is " + qty + ".\nTalley hardware entries require exact serial number tracking.", "Serial Count Mismatch", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    MessageBox.Show("You have entered " + serials.Length + " serial numbers, but quantity is " + qty + ".\nTalley hardware entries require exact serial number tracking.", "Serial Count Mismatch", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -311,14 +311,14 @@ namespace TALDARIO.PostalInventory.Native
                     if (string.IsNullOrEmpty(sn)) continue;
                     if (Array.FindAll(serials, x => string.Equals(x, sn, StringComparison.OrdinalIgnoreCase)).Length > 1)
                     {
-                        System.Windows.Forms.MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is entered more than once.", "Duplicate Serial", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                        MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is entered more than once.", "Duplicate Serial", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
                     foreach (ProductHistorySheet us in Repository.DB.HistorySheets)
                     {
                         if (string.Equals(us.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
                         {
-                            System.Windows.Forms.MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is already registered in the stocked inventory.", "Duplicate Serial", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                            MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is already registered in the stocked inventory.", "Duplicate Serial", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             txtSerials.Focus();
                             txtSerials.SelectAll();
                             return;
@@ -329,7 +329,7 @@ namespace TALDARIO.PostalInventory.Native
                 decimal unitCost;
                 if (!decimal.TryParse(string.IsNullOrWhiteSpace(txtCost.Text) ? "0" : txtCost.Text, out unitCost))
                 {
-                    System.Windows.Forms.MessageBox.Show("Please enter a valid unit cost.", "Validation Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    MessageBox.Show("Please enter a valid unit cost.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -378,7 +378,7 @@ namespace TALDARIO.PostalInventory.Native
                 dlg.Close();
                 ShowTab("purchases");
             });
-            btnCommit.Location = new System.Drawing.Point(160, 442);
+            btnCommit.Location = new Point(160, 442);
             dlg.Controls.Add(btnCommit);
             dlg.ShowDialog(this);
         }
