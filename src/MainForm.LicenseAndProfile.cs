@@ -44,7 +44,7 @@ namespace TALDARIO.PostalInventory.Native
             container.Controls.Add(grpActive);
             grpActive.BringToFront();
 
-            pnlContent!.Controls.Add(container);
+            pnlContent.Controls.Add(container);
         }
 
         private void RenderSettingsView()
@@ -236,7 +236,7 @@ namespace TALDARIO.PostalInventory.Native
                     btnRestore.Enabled = false;
                     btnRestore.Text = "⏳ Restoring from Cloud...";
 
-                    System.Threading.ThreadPool.QueueUserWorkItem(delegate (object? st)
+                    System.Threading.ThreadPool.QueueUserWorkItem(delegate (object st)
                     {
                         try
                         {
@@ -244,43 +244,34 @@ namespace TALDARIO.PostalInventory.Native
                             var req = (HttpWebRequest)WebRequest.Create(url);
                             req.Timeout = 6000;
                             using (var resp = (HttpWebResponse)req.GetResponse())
-                            using (var sr = new StreamReader(resp.GetResponseStream()!, Encoding.UTF8))
+                            using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                             {
                                 string json = sr.ReadToEnd();
                                 var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                                PostalDatabase? cloudDb = serializer.Deserialize<PostalDatabase>(json);
+                                PostalDatabase cloudDb = serializer.Deserialize<PostalDatabase>(json);
                                 if (cloudDb == null) throw new InvalidDataException("The server returned an empty backup.");
-                                if (cloudDb != null)
+                                lock (Repository.DB)
                                 {
-                                    bool lockTaken = false;
-                                    try
+                                    if (cloudDb.Categories != null) Repository.DB.Categories = cloudDb.Categories;
+                                    if (cloudDb.Items != null) Repository.DB.Items = cloudDb.Items;
+                                    if (cloudDb.Purchases != null) Repository.DB.Purchases = cloudDb.Purchases;
+                                    if (cloudDb.Supplies != null) Repository.DB.Supplies = cloudDb.Supplies;
+                                    if (cloudDb.HistorySheets != null) Repository.DB.HistorySheets = cloudDb.HistorySheets;
+                                    if (cloudDb.AttachedOffices != null) Repository.DB.AttachedOffices = cloudDb.AttachedOffices;
+                                    if (cloudDb.Offices != null) Repository.DB.Offices = cloudDb.Offices;
+                                    if (cloudDb.License != null && !string.IsNullOrEmpty(cloudDb.License.LicenseKey))
+                                        Repository.DB.License = cloudDb.License;
+                                }
+                                Repository.SaveDatabase();
+                                if (!this.IsDisposed && this.IsHandleCreated)
+                                {
+                                    this.Invoke(new MethodInvoker(() =>
                                     {
-                                        System.Threading.Monitor.Enter(Repository.DB, ref lockTaken);
-                                        if (cloudDb.Categories != null) Repository.DB.Categories = cloudDb.Categories;
-                                        if (cloudDb.Items != null) Repository.DB.Items = cloudDb.Items;
-                                        if (cloudDb.Purchases != null) Repository.DB.Purchases = cloudDb.Purchases;
-                                        if (cloudDb.Supplies != null) Repository.DB.Supplies = cloudDb.Supplies;
-                                        if (cloudDb.HistorySheets != null) Repository.DB.HistorySheets = cloudDb.HistorySheets;
-                                        if (cloudDb.AttachedOffices != null) Repository.DB.AttachedOffices = cloudDb.AttachedOffices;
-                                        if (cloudDb.Offices != null) Repository.DB.Offices = cloudDb.Offices;
-                                        if (cloudDb.License != null && !string.IsNullOrEmpty(cloudDb.License.LicenseKey))
-                                            Repository.DB.License = cloudDb.License;
-                                    }
-                                    finally
-                                    {
-                                        if (lockTaken) System.Threading.Monitor.Exit(Repository.DB);
-                                    }
-                                    Repository.SaveDatabase();
-                                    if (!this.IsDisposed && this.IsHandleCreated)
-                                    {
-                                        this.Invoke(new MethodInvoker(() =>
-                                        {
-                                            btnRestore.Enabled = true;
-                                            btnRestore.Text = "📥 Restore Data from Cloud Server";
-                                            MessageBox.Show("Database Restored Successfully!\n\nAll records were successfully loaded from the live server backup.", "Cloud Restore Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                                            RefreshActiveView();
-                                        }));
-                                    }
+                                        btnRestore.Enabled = true;
+                                        btnRestore.Text = "📥 Restore Data from Cloud Server";
+                                        MessageBox.Show("Database Restored Successfully!\n\nAll records were successfully loaded from the live server backup.", "Cloud Restore Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                        RefreshActiveView();
+                                    }));
                                 }
                             }
                         }
@@ -300,7 +291,7 @@ namespace TALDARIO.PostalInventory.Native
                 }
             };
 
-            var btnPanel = new Button
+            var btnAdminPortal = new Button
             {
                 Text = "🌐 Open Web Admin Portal",
                 Location = new Point(572, 120),
@@ -313,8 +304,8 @@ namespace TALDARIO.PostalInventory.Native
                 Cursor = Cursors.Hand,
                 UseMnemonic = false
             };
-            btnPanel.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
-            btnPanel.Click += (sender, e) =>
+            btnAdminPortal.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
+            btnAdminPortal.Click += (sender, e) =>
             {
                 try
                 {
@@ -329,7 +320,7 @@ namespace TALDARIO.PostalInventory.Native
 
             pnlCloud.Controls.Add(btnSyncNow);
             pnlCloud.Controls.Add(btnRestore);
-            pnlCloud.Controls.Add(btnPanel);
+            pnlCloud.Controls.Add(btnAdminPortal);
 
             // 3. System Utilities & Dummy Data Card
             var pnlResetCard = new Panel { Dock = DockStyle.Top, Height = 165, BackColor = Color.FromArgb(248, 250, 252), Padding = new Padding(24, 18, 24, 18), Margin = new Padding(0, 0, 0, 20) };
@@ -444,7 +435,7 @@ namespace TALDARIO.PostalInventory.Native
             paddingSpacer2.BringToFront();
             pnlResetCard.BringToFront();
 
-            pnlContent!.Controls.Add(container);
+            pnlContent.Controls.Add(container);
         }
     }
 }
