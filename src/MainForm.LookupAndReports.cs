@@ -18,7 +18,7 @@ namespace TALDARIO.PostalInventory.Native {
                     Margin = new Padding(0, 0, 0, 16)
                 };
                 Label lblInstHeading = new Label {
-                    Text = "\U0001F4A1 How to Check & Verify Assets, Invoices, and Dispatches",
+                    Text = "💡 How to Check & Verify Assets, Invoices, and Dispatches",
                     Font = new Font("Segoe UI", 10.5f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(215, 25, 32),
                     Location = new Point(20, 14),
@@ -46,7 +46,7 @@ namespace TALDARIO.PostalInventory.Native {
                     Margin = new Padding(0, 16, 0, 0)
                 };
                 Label lblAllTitle = new Label {
-                    Text = "\U0001F4CB Currently Registered Hardware Serial Numbers (" + Repository.DB.HistorySheets.Count + " Total)",
+                    Text = "📋 Currently Registered Hardware Serial Numbers (" + Repository.DB.HistorySheets.Count + " Total)",
                     Font = new Font("Segoe UI", 10f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(15, 23, 42),
                     Location = new Point(20, 14),
@@ -67,7 +67,7 @@ namespace TALDARIO.PostalInventory.Native {
                 DataGridViewButtonColumn colAction = new DataGridViewButtonColumn();
                 colAction.Name = "Action";
                 colAction.HeaderText = "Action";
-                colAction.Text = "\U0001F50D Verify Asset";
+                colAction.Text = "🔍 Verify Asset";
                 colAction.UseColumnTextForButtonValue = true;
                 colAction.FlatStyle = FlatStyle.Flat;
                 colAction.DefaultCellStyle.ForeColor = Color.FromArgb(215, 25, 32);
@@ -143,7 +143,7 @@ namespace TALDARIO.PostalInventory.Native {
                     Margin = new Padding(0, 0, 0, 16)
                 };
                 Label lblNo = new Label {
-                    Text = "" + (char)0x274C + " No Record Found Matching \"" + query + "\"",
+                    Text = "❌ No Record Found Matching \"" + query + "\"",
                     Font = new Font("Segoe UI", 11f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(239, 68, 68),
                     Location = new Point(24, 20),
@@ -174,7 +174,7 @@ namespace TALDARIO.PostalInventory.Native {
                 Margin = new Padding(0, 0, 0, 12)
             };
             Label lblCounter = new Label {
-                Text = "" + (char)0x2705 + " Found " + matchedHistory.Count + " Serialized Asset(s), " + matchedPurchases.Count + " Purchase Bill(s), and " + matchedSupplies.Count + " Supply Letter(s) matching \"" + query + "\":",
+                Text = "✅ Found " + matchedHistory.Count + " Serialized Asset(s), " + matchedPurchases.Count + " Purchase Bill(s), and " + matchedSupplies.Count + " Supply Letter(s) matching \"" + query + "\":",
                 Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
                 ForeColor = Color.FromArgb(30, 41, 59),
                 Dock = DockStyle.Fill,
@@ -194,7 +194,7 @@ namespace TALDARIO.PostalInventory.Native {
                 };
 
                 Label lblItem = new Label {
-                    Text = "\U0001F4BB " + h.ItemName + "  (" + h.Make + " " + h.Model + ")",
+                    Text = "💻 " + h.ItemName + "  (" + h.Make + " " + h.Model + ")",
                     Font = new Font("Segoe UI", 11f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(15, 23, 42),
                     Location = new Point(20, 14),
@@ -217,7 +217,7 @@ namespace TALDARIO.PostalInventory.Native {
 
                 bool isInStock = h.Status == "IN_STOCK";
                 Label lblLocBadge = new Label {
-                    Text = isInStock ? "\U0001F7E2 IN STORE (HEAD OFFICE)" : "\U0001F69A ACTIVE AT: " + h.SuppliedOffice.ToUpper(),
+                    Text = isInStock ? "🟢 IN STORE (HEAD OFFICE)" : "🚚 ACTIVE AT: " + h.SuppliedOffice.ToUpper(),
                     Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
                     BackColor = isInStock ? Color.FromArgb(220, 252, 231) : Color.FromArgb(224, 242, 254),
                     ForeColor = isInStock ? Color.FromArgb(22, 101, 52) : Color.FromArgb(3, 105, 161),
@@ -279,12 +279,11 @@ namespace TALDARIO.PostalInventory.Native {
                 };
                 pnlCard.Controls.Add(lblEvent);
 
-                ProductHistorySheet currH = h;
-                Button btnFullCard = CreatePrimaryButton("\U0001F4DC Full Asset Card", () => ShowAssetHistorySheet(currH));
+                Button btnFullCard = CreatePrimaryButton("📜 Full Asset Card", () => ShowAssetHistorySheet(h));
                 btnFullCard.Location = new Point(20, 164);
                 btnFullCard.Height = 32;
 
-                Button btnPrint = CreateSecondaryButton("\U0001F5A8" + (char)0xFE0F + " Print Form MS-14", () => PrintAssetHistorySheet(currH));
+                Button btnPrint = CreateSecondaryButton("🖨️ Print Form MS-14", () => PrintAssetHistorySheet(h));
                 btnPrint.Location = new Point(175, 164);
                 btnPrint.Height = 32;
 
@@ -303,7 +302,7 @@ namespace TALDARIO.PostalInventory.Native {
                 };
 
                 Label lblInv = new Label {
-                    Text = "\U0001F6D2 GeM Purchase Bill — Invoice No: " + p.InvoiceNo,
+                    Text = "🛒 GeM Purchase Bill — Invoice No: " + p.InvoiceNo,
                     Font = new Font("Segoe UI", 11f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(15, 23, 42),
                     Location = new Point(20, 14),
@@ -363,12 +362,11 @@ namespace TALDARIO.PostalInventory.Native {
                     int currX = 20;
                     int currY = 132;
                     foreach (string sn in p.SerialNumbers) {
-                        string serialVal = sn;
-                        ProductHistorySheet hist = Repository.DB.HistorySheets.Find(hs => string.Equals(hs.SerialNumber, serialVal, StringComparison.OrdinalIgnoreCase));
-                        string statusIcon = hist != null ? (hist.Status == "IN_STOCK" ? "\U0001F7E2" : "\U0001F69A") : "";
+                        ProductHistorySheet hist = Repository.DB.HistorySheets.Find(hs => string.Equals(hs.SerialNumber, sn, StringComparison.OrdinalIgnoreCase));
+                        string statusIcon = hist != null ? (hist.Status == "IN_STOCK" ? "🟢" : "🚚") : "";
                         
                         Button btnSer = new Button {
-                            Text = statusIcon + " " + serialVal,
+                            Text = statusIcon + " " + sn,
                             Font = new Font("Consolas", 8.5f),
                             Height = 26,
                             AutoSize = true,
@@ -388,8 +386,8 @@ namespace TALDARIO.PostalInventory.Native {
                             if (hist != null) {
                                 ShowAssetHistorySheet(hist);
                             } else {
-                                txtQuery.Text = serialVal;
-                                PerformSerialOrInvoiceLookup(serialVal, pnlResults, txtQuery);
+                                txtQuery.Text = sn;
+                                PerformSerialOrInvoiceLookup(sn, pnlResults, txtQuery);
                             }
                         };
                         pnlCard.Controls.Add(btnSer);
@@ -411,7 +409,7 @@ namespace TALDARIO.PostalInventory.Native {
                 };
 
                 Label lblLetter = new Label {
-                    Text = "" + (char)0x2709 + (char)0xFE0F + " Supply Dispatch Letter — " + sup.LetterNumber,
+                    Text = "✉️ Supply Dispatch Letter — " + sup.LetterNumber,
                     Font = new Font("Segoe UI", 11f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(15, 23, 42),
                     Location = new Point(20, 14),
@@ -447,8 +445,7 @@ namespace TALDARIO.PostalInventory.Native {
                 };
                 pnlCard.Controls.AddRange(new Control[] { lblDate, lblOff, lblGood, lblSer });
 
-                SupplyDispatch currSup = sup;
-                Button btnPrintSup = CreatePrimaryButton("\U0001F5A8" + (char)0xFE0F + " Print Dispatch Letter", () => PrintSupplyLetter(currSup));
+                Button btnPrintSup = CreatePrimaryButton("🖨️ Print Dispatch Letter", () => PrintSupplyLetter(sup));
                 btnPrintSup.Location = new Point(20, 108);
                 btnPrintSup.Height = 32;
 
@@ -458,10 +455,10 @@ namespace TALDARIO.PostalInventory.Native {
         }
 
         private void RenderReportsView() {
-            Button btnPrintReg = CreatePrimaryButton("\U0001F5A8" + (char)0xFE0F + " Print Stock Register", () => PrintStockRegister());
-            Button btnExportCSV = CreateSecondaryButton("\U0001F4E5 Export CSV", () => ExportGridToCSV(gridReports, "Postal_Stock_Register.csv"));
+            Button btnPrintReg = CreatePrimaryButton("🖨️ Print Stock Register", () => PrintStockRegister());
+            Button btnExportCSV = CreateSecondaryButton("📥 Export CSV", () => ExportGridToCSV(gridReports, "Postal_Stock_Register.csv"));
             Panel viewHeader = CreateViewHeader(
-                "\U0001F4C8 Statutory Postal Stock Register",
+                "📈 Statutory Postal Stock Register",
                 "Official Form MS-14 inventory status report with balance and reorder alerts.",
                 new Control[] { btnPrintReg, btnExportCSV }
             );
