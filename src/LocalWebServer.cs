@@ -166,21 +166,18 @@ namespace TALDARIO.PostalInventory.Native
                             adminDb["lastSyncInfo"] = lastSyncMap;
 
                             // 1.2 Update matching license records
-                            if (adminDb.ContainsKey("licenses") && adminDb["licenses"] is ArrayList)
+                            if (adminDb.ContainsKey("licenses") && adminDb["licenses"] is ArrayList licenses)
                             {
-                                ArrayList licenses = (ArrayList)adminDb["licenses"];
                                 foreach (object licObj in licenses)
                                 {
-                                    if (licObj is Dictionary<string, object>)
+                                    if (licObj is Dictionary<string, object> lic)
                                     {
-                                        Dictionary<string, object> lic = (Dictionary<string, object>)licObj;
                                         if (lic.ContainsKey("deviceId") && lic["deviceId"] != null && lic["deviceId"].ToString() == deviceId)
                                         {
                                             lic["customerName"] = officeName;
                                             lic["lastSync"] = syncTime;
-                                            if (snapshot.ContainsKey("license") && snapshot["license"] is Dictionary<string, object>)
+                                            if (snapshot.ContainsKey("license") && snapshot["license"] is Dictionary<string, object> licState)
                                             {
-                                                Dictionary<string, object> licState = (Dictionary<string, object>)snapshot["license"];
                                                 if (licState.ContainsKey("status")) lic["status"] = licState["status"].ToString().Equals("activated", StringComparison.OrdinalIgnoreCase) ? "Activated" : "Trial";
                                                 if (licState.ContainsKey("plan")) lic["plan"] = licState["plan"];
                                                 if (licState.ContainsKey("licenseKey")) lic["key"] = licState["licenseKey"];
