@@ -10,7 +10,7 @@ namespace TALDARIO.PostalInventory.Native
     public partial class MainForm : Form
     {
         // ==========================================
-        // 1. MASTER DATA: Categories
+        // MASTER DATA: Categories
         // ==========================================
         private void RenderCategoriesView()
         {
@@ -90,7 +90,7 @@ namespace TALDARIO.PostalInventory.Native
         }
 
         // ==========================================
-        // 2. MASTER DATA: Item Stock Master
+        // MASTER DATA: Item Stock Master
         // ==========================================
         private void RenderItemsView()
         {
@@ -175,7 +175,7 @@ namespace TALDARIO.PostalInventory.Native
         }
 
         // ==========================================
-        // 3. STORE INWARDS: GeM Purchase Register
+        // STORE INWARDS: GeM Purchase Register
         // ==========================================
         private void RenderPurchasesView()
         {
@@ -209,7 +209,7 @@ namespace TALDARIO.PostalInventory.Native
         }
 
         // ==========================================
-        // 4. STOCK LEDGER: In-Store Balances
+        // STOCK LEDGER: In-Store Balances
         // ==========================================
         private void RenderStockLedgerView()
         {
@@ -244,7 +244,7 @@ namespace TALDARIO.PostalInventory.Native
         }
 
         // ==========================================
-        // 5. SUPPLIES DISPATCHED: Outward to Offices
+        // SUPPLIES DISPATCHED: Outward to Offices
         // ==========================================
         private void RenderSupplyView()
         {
@@ -276,7 +276,7 @@ namespace TALDARIO.PostalInventory.Native
         }
 
         // ==========================================
-        // 6. ATTACHED OFFICES / SUB-OFFICES MASTER
+        // ATTACHED OFFICES / SUB-OFFICES MASTER
         // ==========================================
         private void RenderAttachedOfficesView()
         {

@@ -136,7 +136,7 @@ namespace TALDARIO.PostalInventory.Native
             };
         }
 
-        // 1. ADD STOCK INWARD MODAL
+        // ADD STOCK INWARD MODAL
         private void ShowStockInwardModal()
         {
             if (!Repository.DB.License.CanWrite())

@@ -62,7 +62,7 @@ namespace TALDARIO.PostalInventory.Native
         }
     }
 
-    // 1. Stock Movement tracking ledger
+    // Stock Movement tracking ledger
     public class StockMovement
     {
         public string Id { get; set; }
@@ -82,7 +82,7 @@ namespace TALDARIO.PostalInventory.Native
         }
     }
 
-    // 2. Admin Supply / Dispatch Register
+    // Admin Supply / Dispatch Register
     public class SupplyDispatch
     {
         public string Id { get; set; }
@@ -104,7 +104,7 @@ namespace TALDARIO.PostalInventory.Native
         }
     }
 
-    // 3. Individual Product Lifecycle / History Sheet timeline element
+    // Individual Product Lifecycle / History Sheet timeline element
     public class TimelineEntry
     {
         public string Date { get; set; }
