@@ -12,7 +12,6 @@ namespace TALDARIO.PostalInventory.Native
 {
     public partial class MainForm : Form
     {
-        #region Handling UI
         void OpenIssueSupplyDialog()
         {
             if (!Repository.IsWriteAllowed()) { PromptLicenseExpired(); return; }
@@ -104,19 +103,19 @@ namespace TALDARIO.PostalInventory.Native
                     return;
                 }
 
-                var vSerials = new List<string>();
+                var chosenSerials = new List<string>();
                 if (chkSerials.Visible && chkSerials.Items.Count > 0) {
                     foreach (var chk in chkSerials.CheckedItems)
-                        vSerials.Add(chk.ToString());
-                    if (vSerials.Count != deductQty) {
-                        MessageBox.Show("You specified quantity " + deductQty + ", but checked " + vSerials.Count + " serial numbers. Please check exactly " + deductQty + " serial numbers.", "Selection Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        chosenSerials.Add(chk.ToString());
+                    if (chosenSerials.Count != deductQty) {
+                        MessageBox.Show("You specified quantity " + deductQty + ", but checked " + chosenSerials.Count + " serial numbers. Please check exactly " + deductQty + " serial numbers.", "Selection Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
                 }
 
                 selected.Stock -= deductQty;
 
-                foreach (var serial in vSerials) {
+                foreach (var serial in chosenSerials) {
                     foreach (var s in Repository.DB.HistorySheets) {
                         if (s.SerialNumber == serial && s.ItemId == selected.Id && (s.Status == "IN_STOCK" || s.Status == "In Store")) {
                             s.Status = "ACTIVE_AT_OFFICE";
@@ -136,7 +135,7 @@ namespace TALDARIO.PostalInventory.Native
                     ItemId = selected.Id,
                     ItemName = selected.Name,
                     Quantity = deductQty,
-                    SerialNumbers = vSerials,
+                    SerialNumbers = chosenSerials,
                     CreatedAt = DateTime.UtcNow.ToString("yyyy-MM-dd")
                 };
                 Repository.DB.Supplies.Insert(0, disp);
@@ -159,7 +158,7 @@ namespace TALDARIO.PostalInventory.Native
             if (string.IsNullOrWhiteSpace(div)) return "Bhagalpur";
             string city = div.Replace("O/o the Superintendent of Post Offices,", "").Trim();
             if (city.Contains(",")) city = city.Split(',')[0].Trim();
-            string cleaned = city.Replace("Postal Division", "").Replace("Division", "").Replace("Head Post Office", "").Replace("Sub Post Office", "").Replace("Dn", "").Replace("O/o the Superintendent of Post Offices,", "").Trim();
+            string cleaned = city.Replace("Postal Division", "").Replace("Division", "").Replace("Head Post Office", "").Replace("Sub Post Office", "").Replace("Dn", "").Trim();
             if (cleaned.EndsWith(" HO", StringComparison.OrdinalIgnoreCase)) cleaned = cleaned.Substring(0, cleaned.Length - 3).Trim();
             if (cleaned.EndsWith(" SO", StringComparison.OrdinalIgnoreCase)) cleaned = cleaned.Substring(0, cleaned.Length - 3).Trim();
             if (cleaned.EndsWith(" H.O.", StringComparison.OrdinalIgnoreCase)) cleaned = cleaned.Substring(0, cleaned.Length - 5).Trim();
@@ -285,8 +284,8 @@ namespace TALDARIO.PostalInventory.Native
             string officeHindi = GetHindiOfficeTitle();
             string officeEnglish = GetEnglishOfficeTitle();
 
-            DateTime sD;
-            string sDisp = DateTime.TryParse(sup.DispatchDate, out sD) ? sD.ToString("dd.MM.yyyy") : sup.DispatchDate;
+            DateTime dispatchDate;
+            string dateText = DateTime.TryParse(sup.DispatchDate, out dispatchDate) ? dispatchDate.ToString("dd.MM.yyyy") : sup.DispatchDate;
 
             string subItemText;
             if (sup.ItemName.StartsWith("One ", StringComparison.OrdinalIgnoreCase) ||
@@ -347,7 +346,7 @@ namespace TALDARIO.PostalInventory.Native
             // Reference and date row
             sb.AppendLine("<table style='width: 100%; margin-top: 15px; border: none;'><tr>");
             sb.AppendLine("<td style='border: none; padding: 0; text-align: left;'><b>No:-</b>" + sup.LetterNumber + "</td>");
-            sb.AppendLine("<td style='border: none; padding: 0; text-align: right;'><b>Dated at " + city + " the " + sDisp + "</b></td>");
+            sb.AppendLine("<td style='border: none; padding: 0; text-align: right;'><b>Dated at " + city + " the " + dateText + "</b></td>");
             sb.AppendLine("</tr></table>");
 
             // Sub line
@@ -402,6 +401,5 @@ namespace TALDARIO.PostalInventory.Native
             sb.AppendLine("</body></html>");
             return sb.ToString();
         }
-        #endregion
     }
 }
