@@ -314,9 +314,9 @@ namespace TALDARIO.PostalInventory.Native
                         MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is entered more than once.", "Duplicate Serial", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
-                    foreach (ProductHistorySheet us in Repository.DB.HistorySheets)
+                    foreach (ProductHistorySheet sheet in Repository.DB.HistorySheets)
                     {
-                        if (string.Equals(us.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(sheet.SerialNumber, sn, StringComparison.OrdinalIgnoreCase))
                         {
                             MessageBox.Show("Duplicate serial number detected: '" + sn + "'.\nThis serial number is already registered in the stocked inventory.", "Duplicate Serial", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             txtSerials.Focus();
@@ -352,7 +352,7 @@ namespace TALDARIO.PostalInventory.Native
                 po.InvoiceAmount = po.UnitCost * qty;
                 Repository.DB.Purchases.Add(po);
 
-                StockMovement le = new StockMovement
+                StockMovement movement = new StockMovement
                 {
                     Id = "led-" + DateTime.UtcNow.Ticks.ToString(),
                     Timestamp = po.PurchaseDate,
@@ -365,7 +365,7 @@ namespace TALDARIO.PostalInventory.Native
                     Office = po.Supplier,
                     SerialNumbers = po.SerialNumbers
                 };
-                Repository.DB.StockMovements.Add(le);
+                Repository.DB.StockMovements.Add(movement);
 
                 foreach (string sn in serials)
                 {
@@ -374,7 +374,7 @@ namespace TALDARIO.PostalInventory.Native
                 }
 
                 try { Repository.SaveDatabase(); }
-                catch { matched.Stock -= qty; Repository.DB.Purchases.Remove(po); Repository.DB.StockMovements.Remove(le); Repository.DB.HistorySheets.RemoveAll(h => Array.IndexOf(serials, h.SerialNumber) >= 0); throw; }
+                catch { matched.Stock -= qty; Repository.DB.Purchases.Remove(po); Repository.DB.StockMovements.Remove(movement); Repository.DB.HistorySheets.RemoveAll(h => Array.IndexOf(serials, h.SerialNumber) >= 0); throw; }
                 dlg.Close();
                 ShowTab("purchases");
             });

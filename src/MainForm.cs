@@ -196,10 +196,10 @@ namespace TALDARIO.PostalInventory.Native
             qtyPanel.Height = 32;
             qtyPanel.Dock = DockStyle.Top;
             var numQty = new NumericUpDown() { Minimum = 1, Maximum = 1000, Value = 10, Width = 80 };
-            var lbNum = new Label() { Text = "@ ₹", AutoSize = true, Left = 85, Top = 6 };
+            var lblCostPrefix = new Label() { Text = "@ ₹", AutoSize = true, Left = 85, Top = 6 };
             var txtCost = new TextBox() { Width = 80, Left = 105, Top = 4 };
             qtyPanel.Controls.Add(numQty);
-            qtyPanel.Controls.Add(lbNum);
+            qtyPanel.Controls.Add(lblCostPrefix);
             qtyPanel.Controls.Add(txtCost);
             layout.Controls.Add(qtyPanel, 1, 5);
 
@@ -214,7 +214,7 @@ namespace TALDARIO.PostalInventory.Native
             layout.Controls.Add(txtSerials, 1, 7);
 
             // Save button
-            var brace = new FlowLayoutPanel() { AutoSize = true, Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Padding = new Padding(0, 10, 0, 0) };
+            var buttonRow = new FlowLayoutPanel() { AutoSize = true, Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Padding = new Padding(0, 10, 0, 0) };
             var btnSubmit = CreatePrimaryButton("Submit GeM Inward", () => {
                 if (cmbItem.SelectedIndex < 0) return;
                 var item = Repository.DB.Items[cmbItem.SelectedIndex];
@@ -271,8 +271,8 @@ namespace TALDARIO.PostalInventory.Native
                 MessageBox.Show(string.Format("Stock inward completed successfully!\nAdded {0} {1} to \"{2}\". Current Stock: {3}", qty, item.Unit, item.Name, item.Stock), "Stock Inward Recorded", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 dlg.Close();
             });
-            brace.Controls.Add(btnSubmit);
-            layout.Controls.Add(brace, 1, 8);
+            buttonRow.Controls.Add(btnSubmit);
+            layout.Controls.Add(buttonRow, 1, 8);
 
             dlg.Controls.Add(layout);
             dlg.ShowDialog(this);
