@@ -5,7 +5,6 @@ using System.Net;
 using System.Threading;
 using System.Collections.Generic;
 using System.Text;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 namespace TALDARIO.PostalInventory.Native

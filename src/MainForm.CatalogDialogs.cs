@@ -1,7 +1,4 @@
 using System;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.Generic;

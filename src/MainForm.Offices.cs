@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
-using System.Linq;
-using System.Web.Script.Serialization;
 using System.IO;
 using System.Text;
 

@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using System.Collections.Generic;
 
 namespace TALDARIO.PostalInventory.Native
 {

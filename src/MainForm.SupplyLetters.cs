@@ -1,10 +1,8 @@
 using System;
 using System.Text;
 using System.Drawing;
-using System.Drawing.Printing;
 using System.Diagnostics;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
