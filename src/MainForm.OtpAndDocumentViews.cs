@@ -175,7 +175,7 @@ namespace TALDARIO.PostalInventory.Native
             {
                 if (e.RowIndex >= 0)
                 {
-                    var d = (gridLetters.Rows[e.RowIndex].Tag as SupplyDispatch);
+                    var d = gridLetters.Rows[e.RowIndex].Tag as SupplyDispatch;
                     if (d != null) PrintSupplyLetter(d);
                 }
             };
@@ -218,7 +218,7 @@ namespace TALDARIO.PostalInventory.Native
             {
                 if (e.RowIndex >= 0)
                 {
-                    var h = (gridHistory.Rows[e.RowIndex].Tag as ProductHistorySheet);
+                    var h = gridHistory.Rows[e.RowIndex].Tag as ProductHistorySheet;
                     if (h != null) ShowAssetHistorySheet(h);
                 }
             };

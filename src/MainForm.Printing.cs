@@ -428,7 +428,7 @@ namespace TALDARIO.PostalInventory.Native
 
                 g.DrawString("DEPARTMENT OF POSTS - DIVISIONAL STOCK REGISTER", new Font("Segoe UI", 12f, FontStyle.Bold), Brushes.Black, left, top);
                 top += 24;
-                g.DrawString((Repository.DB.Settings.DivisionName + " • " + DateTime.Now.ToShortDateString()), new Font("Segoe UI", 9f), Brushes.Gray, left, top);
+                g.DrawString(Repository.DB.Settings.DivisionName + " • " + DateTime.Now.ToShortDateString(), new Font("Segoe UI", 9f), Brushes.Gray, left, top);
                 top += 26;
 
                 g.DrawLine(Pens.Black, left, top, left + width, top);
