@@ -7,7 +7,7 @@ namespace TALDARIO.PostalInventory.Native
 {
     public partial class MainForm : Form
     {
-        // Standard file export logic utilizing native Save Dialog and zero dependencies
+        // Exports a grid to a CSV file chosen in a Save dialog
         private void ExportGridToCSV(DataGridView grid, string filename)
         {
             if (grid == null || grid.Rows.Count == 0)
@@ -51,7 +51,7 @@ namespace TALDARIO.PostalInventory.Native
             ShowTab("licensing");
         }
 
-        // Premium Styled Button Constructors
+        // Styled button constructors
         private Button CreatePrimaryButton(string text, Action onClick)
         {
             var btn = new Button();
@@ -88,7 +88,7 @@ namespace TALDARIO.PostalInventory.Native
             return btn;
         }
 
-        // Standard Stylized DataGridView Styling
+        // Styled DataGridView
         private DataGridView CreateStyledGrid()
         {
             return new DataGridView
