@@ -229,12 +229,12 @@ namespace TALDARIO.PostalInventory.Native {
             btnImport.Width = 280;
             btnImport.Height = 38;
 
-            Button btnCancelBtn = CreateSecondaryButton("Close", () => dlg.Close());
-            btnCancelBtn.Location = new Point(315, 422);
-            btnCancelBtn.Width = 120;
-            btnCancelBtn.Height = 38;
+            Button btnClose = CreateSecondaryButton("Close", () => dlg.Close());
+            btnClose.Location = new Point(315, 422);
+            btnClose.Width = 120;
+            btnClose.Height = 38;
 
-            dlg.Controls.AddRange(new Control[] { btnPickFile, btnDownload, pasteLbl, txtCsv, lblPreview, btnImport, btnCancelBtn });
+            dlg.Controls.AddRange(new Control[] { btnPickFile, btnDownload, pasteLbl, txtCsv, lblPreview, btnImport, btnClose });
             dlg.ShowDialog(this);
         }
 
